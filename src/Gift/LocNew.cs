@@ -6,7 +6,6 @@
  * changing a translation only means editing a row, since Apply reads both arrays by their current
  * length.
  */
-using RENLELIO.General;
 
 namespace RENLELIO.Gift;
 

@@ -11,7 +11,6 @@ using GameNetcodeStuff;
 using UnityEngine;
 using Unity.Netcode;
 using HarmonyLib;
-using HarmonyLib.Tools;
 
 namespace RENLELIO.Gift
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
 using HarmonyLib;
-using RENLELIO.Controller;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
