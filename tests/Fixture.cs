@@ -1,10 +1,9 @@
 // One collection for every test, run one at a time: the plugins keep static state and Harmony
 // patches are global. The fixture starts the plugins once, through example's Loader, with a fresh
-// config folder.
+// config folder as Paths.ConfigPath.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,10 +17,6 @@ namespace RENLELIO.Tests
     {
         public string ConfigDir { get; } = Path.Combine(Path.GetTempPath(), "renlelio-tests-" + Guid.NewGuid().ToString("N"));
         public List<string> Lines { get; }
-        public Started()
-        {
-            Paths.ConfigPath = ConfigDir;
-            Lines = Loader.Start(ConfigDir);
-        }
+        public Started() { Lines = Loader.Start(ConfigDir); }
     }
 }
