@@ -97,6 +97,10 @@ namespace RENLELIO.Controller
 			}
 		}
 
+		// Toggle names that BFConfig registers, read through F.
+		public const string CruiserDestroyed = "CruiserDestroyed", CruiserKeyAnim = "CruiserKeyAnim", CruiserCollect = "CruiserCollect",
+			CruiserNoiseOnce = "CruiserNoiseOnce", CozyLightsFiring = "CozyLightsFiring", CacheLookups = "CacheLookups";
+
 		private static readonly HashSet<string> unknown = new HashSet<string>();
 
 		/// <summary>

@@ -489,4 +489,20 @@ namespace RENLELIO.Controller
             return BF.MainEntrance;
         }
     }
+
+    /// <summary>
+    /// RestoreFilmGrain: on each loaded scene, switches on the film grain of the scene's volume
+    /// profiles, everywhere for Full and only where a menu runs for MenusOnly.
+    /// </summary>
+    internal static class BFFilmGrain
+    {
+        public static void OnScene(Scene s, LoadSceneMode m)
+        {
+            BFFilmGrainMode mode = BFConfig.FilmGrain != null ? BFConfig.FilmGrain.Value : BFFilmGrainMode.None;
+            if (mode == BFFilmGrainMode.None) return;
+            if (mode == BFFilmGrainMode.MenusOnly && UnityEngine.Object.FindObjectOfType<MenuManager>() == null) return;
+            foreach (Volume v in UnityEngine.Object.FindObjectsOfType<Volume>())
+                if (v.sharedProfile != null && v.sharedProfile.TryGet(out FilmGrain grain)) grain.active = true;
+        }
+    }
 }

@@ -13,6 +13,7 @@ using System;
 namespace RENLELIO.Controller
 {
 
+    [Absorbed]
     [HarmonyPatch] internal static class BVC_Input
     {
         /// <summary>
@@ -242,6 +243,7 @@ namespace RENLELIO.Controller
         }
     }
 
+    [Absorbed]
     [HarmonyPatch] internal static class BVC_Ignition
     {
         static bool Prepare()
@@ -290,6 +292,7 @@ namespace RENLELIO.Controller
 
     /// <summary>핸들이 안 돌아가던 버그 — SetCarEffects 가 로컬은 steeringInput, 원격은 steeringAnimValue 로
     /// 핸들 애니메이션 값을 덮어써서, 애니메이션이 켜지면 핸들 표시와 앞바퀴 표시가 서로 달랐다.</summary>
+    [Absorbed]
     [HarmonyPatch(typeof(VehicleController), "SetCarEffects")]
     internal static class BVC_SteeringVisual
     {

@@ -14,6 +14,7 @@ namespace RENLELIO.Controller
 {
     /// <summary>최대 부스트량.
     /// 원본의 부스트 상한 상수 5를 설정값으로 바꾼다.</summary>
+    [Absorbed]
     [HarmonyPatch] internal static class BVC_TurboCap
     {
         static bool Prepare() { if (!BVC.On) return false; BVC.BindNumbers(); return true; }

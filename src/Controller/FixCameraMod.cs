@@ -38,7 +38,7 @@ namespace RENLELIO.Controller
         private static bool inited;
 
         /// <summary>이 plugin 이 켜져 있고 원본 모드가 없을 때만 소유.</summary>
-        public static bool On { get { return Ctl.Use(Name, "켜면 1인칭 화면·터미널을 실제 해상도로 렌더 (Fix Camera Resolution 대체, 원본이 있으면 자동으로 꺼짐). 각자 설정", "SampleDev.FixCameraResolutions", "Fix Camera Resolution"); } }
+        public static bool On { get { return Ctl.Use(Name, "켜면 1인칭 화면·터미널을 실제 해상도로 렌더 (Fix Camera Resolution 대체, 원본이 있으면 자동으로 꺼짐). 각자 설정", Ctl.GuidFixCamera, "Fix Camera Resolution"); } }
 
         public static void Init()
         {

@@ -25,7 +25,7 @@ namespace RENLELIO.Controller
             return Ctl.Use(
                 Key,
                 "회사 판매대에 올리는 물건 수 제한 해제 (원본 NoSellLimit 대체, 재시작 후 적용)",
-                "modder.NoSellLimit", "NoSellLimit");
+                Ctl.GuidSellLimit, "NoSellLimit");
         }
 
         /// <summary>

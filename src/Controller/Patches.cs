@@ -295,7 +295,7 @@ namespace RENLELIO.Controller
                 return false;
             // When a plugin with this GUID is loaded through the chainloader, every vent patch in
             // this class is skipped.
-            if (Chainloader.PluginInfos.ContainsKey("examplemodder.lethalcompany.ventspawnfix"))
+            if (Chainloader.PluginInfos.ContainsKey(Ctl.GuidVentSpawnFix))
             {
                 if (!logged)
                 {
@@ -422,6 +422,50 @@ namespace RENLELIO.Controller
         }
     }
 
+    // 스폰 주기 모듈 공용: 켜짐 여부, 항목별 옵션, 서버 판정, 전력 계산
+    internal static class SCF
+    {
+        public const string Name = "SpawnCycleFixes";
+
+        public static bool On { get { return Ctl.Use(Name, "켜면 몬스터 스폰 주기 버그를 고침 (SpawnCycleFixes 대체, 원본이 있으면 자동으로 꺼짐). 호스트 기준", Ctl.GuidSpawnCycleFixes, Name); } }
+
+        static readonly Dictionary<string, ConfigEntry<bool>> opts = new Dictionary<string, ConfigEntry<bool>>();
+
+        /// <summary>
+        /// The first call binds the entry under the module's prefix; later calls only read it.
+        /// </summary>
+        public static bool Opt(string key, bool def, string desc)
+        {
+            if (!opts.TryGetValue(key, out ConfigEntry<bool> c)) opts[key] = c = Ctl.Bind(Name + " " + key, def, desc);
+            return c.Value;
+        }
+
+        public static bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
+
+        // RoundManager's private hour counter and power refund, read by reflection.
+        public static readonly AccessTools.FieldRef<RoundManager, int> CurrentHour = AccessTools.FieldRefAccess<RoundManager, int>("currentHour");
+        public static readonly MethodInfo Subtract = AccessTools.Method(typeof(EnemyAI), "SubtractFromPowerLevel");
+
+        /// <summary>
+        /// True when a nest of the type's nest prefab stands in the level.
+        /// </summary>
+        public static bool HasNest(RoundManager rm, EnemyType t)
+        {
+            if (t.nestSpawnPrefab == null) return false;
+            string nest = t.nestSpawnPrefab.name;
+            return UnityEngine.Object.FindObjectsOfType<Transform>().Any(x => x.parent == null && x.name.StartsWith(nest));
+        }
+
+        /// <summary>
+        /// Counts the power against the outside or the inside budget, by the type's side.
+        /// </summary>
+        public static void AddPower(RoundManager rm, EnemyType t, float power)
+        {
+            if (t.isOutsideEnemy) rm.currentOutsideEnemyPower += power;
+            else rm.currentEnemyPower += power;
+        }
+    }
+
     // 벙커 거미의 몸과 길찾기 에이전트가 어긋나는 문제 수정
     internal static class SpiderFixMod
     {
@@ -440,7 +484,7 @@ namespace RENLELIO.Controller
         /// The option text, the GUID and Name all go to Ctl.Use, which decides whether the spider
         /// patches apply.
         /// </summary>
-        public static bool On { get { return Ctl.Use("SpiderPositionFix", "켜면 벙커 거미의 몸과 길찾기가 어긋나는 문제를 고침 (SpiderPositionFix 대체, 원본이 있으면 자동으로 꺼짐). 호스트 기준", "exampledev.SpiderPositionFix", SpiderFixMod.Name); } }
+        public static bool On { get { return Ctl.Use("SpiderPositionFix", "켜면 벙커 거미의 몸과 길찾기가 어긋나는 문제를 고침 (SpiderPositionFix 대체, 원본이 있으면 자동으로 꺼짐). 호스트 기준", Ctl.GuidSpiderFix, SpiderFixMod.Name); } }
 
         static bool inited;
         /// <summary>

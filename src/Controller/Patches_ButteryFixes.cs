@@ -198,6 +198,48 @@ namespace RENLELIO.Controller {
         }
     }
 
+    // Radar marks for ScanImprovements: live butlers keep their map dot, and the local player's dot
+    // shows on the radar while a cadaver infects them.
+    internal static class Radar {
+        private static readonly List<ButlerEnemyAI> butlers = new List<ButlerEnemyAI>();
+        private static GameObject infectedDot;
+
+        public static int ButlerCount => butlers.Count;
+
+        public static void AddButler(ButlerEnemyAI b) {
+            if (b != null && !butlers.Contains(b)) butlers.Add(b);
+        }
+
+        /// <summary>
+        /// Drops destroyed butlers; a dead butler's dot is hidden and it leaves the list.
+        /// </summary>
+        public static void Refresh() {
+            butlers.RemoveAll(b => b == null);
+            foreach (ButlerEnemyAI b in butlers.ToList()) {
+                Transform dot = b.transform.Find("MapDot");
+                if (dot != null) dot.gameObject.SetActive(!b.isEnemyDead);
+                if (b.isEnemyDead) butlers.Remove(b);
+            }
+        }
+
+        public static void Infect(CadaverGrowthAI cadaver) {
+            PlayerControllerB me = BF.Local;
+            Transform dot = me != null ? me.transform.Find("Misc/MapDot") : null;
+            if (cadaver == null || dot == null) return;
+            infectedDot = dot.gameObject;
+            infectedDot.SetActive(true);
+        }
+
+        public static void Cure() {
+            infectedDot = null;
+        }
+
+        public static void Reset() {
+            butlers.Clear();
+            infectedDot = null;
+        }
+    }
+
     // Cruiser key handling: parenting and hand pose.
     internal static class CruiserKey {
         /// <summary>
@@ -257,6 +299,7 @@ namespace RENLELIO.Controller {
     /// patch when BF.Ready() fails. Exceptions are logged instead of reaching the disconnect code.
     /// If ResetSession throws, the queue clear that follows does not run.
     /// </summary>
+    [Absorbed]
     [HarmonyPatch(typeof(GameNetworkManager), "Disconnect")]
     internal static class BF_Disconnect {
         private static bool Prepare() => BF.Ready();

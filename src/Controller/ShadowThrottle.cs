@@ -615,4 +615,100 @@ namespace RENLELIO.Controller
             return Effective(hd, directional, maxDirectional, 2048);
         }
     }
+
+    /// <summary>
+    /// 함선 고철 조명: items resting in the ship have their lights switched off, and get them back
+    /// when picked up, when the part is switched off, or when they leave the ship.
+    /// </summary>
+    internal static class ShipItemLights
+    {
+        private static readonly List<GrabbableObject> items = new List<GrabbableObject>();
+        private static readonly Dictionary<Light, bool> dimmed = new Dictionary<Light, bool>();
+
+        public static void Track(GrabbableObject g)
+        {
+            if (g != null && !items.Contains(g) && g.GetComponentsInChildren<Light>(true).Length > 0) items.Add(g);
+        }
+
+        public static void Prune()
+        {
+            items.RemoveAll(g => g == null);
+            foreach (Light l in new List<Light>(dimmed.Keys)) if (l == null) dimmed.Remove(l);
+        }
+
+        public static void Tick()
+        {
+            foreach (GrabbableObject g in items)
+            {
+                if (g == null) continue;
+                bool rest = g.isInShipRoom && !g.isHeld;
+                foreach (Light l in g.GetComponentsInChildren<Light>(true))
+                {
+                    if (rest && !dimmed.ContainsKey(l)) { dimmed[l] = l.enabled; l.enabled = false; }
+                    else if (!rest && dimmed.TryGetValue(l, out bool was)) { l.enabled = was; dimmed.Remove(l); }
+                }
+            }
+        }
+
+        public static void RestoreAll()
+        {
+            foreach (KeyValuePair<Light, bool> d in dimmed) if (d.Key != null) d.Key.enabled = d.Value;
+            dimmed.Clear();
+        }
+    }
+
+    /// <summary>
+    /// 먼 물체 그림자 끄기: renderers are sorted by the diagonal of their bounds into small and medium;
+    /// past SmallDist or MediumDist from the camera they stop casting shadows, and cast again when
+    /// the camera comes back. Larger ones are never touched. Scans are queued with a delay so objects
+    /// spawned after a scene load are seen; each Tick re-checks CastersPerFrame renderers.
+    /// </summary>
+    internal static class CasterCuller
+    {
+        private static readonly List<float> scans = new List<float>();
+        private static readonly List<Renderer> casters = new List<Renderer>();
+        private static readonly Dictionary<Renderer, ShadowCastingMode> culled = new Dictionary<Renderer, ShadowCastingMode>();
+        private static int next;
+
+        public static void QueueScan(float delay) => scans.Add(Time.unscaledTime + delay);
+
+        private static void Scan()
+        {
+            casters.Clear();
+            float small = ShadowCfg.SmallSize.Value, medium = ShadowCfg.MediumSize.Value;
+            foreach (Renderer r in UnityEngine.Object.FindObjectsOfType<Renderer>())
+            {
+                if (r.shadowCastingMode == ShadowCastingMode.Off || culled.ContainsKey(r)) continue;
+                if (r.bounds.size.magnitude < medium) casters.Add(r);
+            }
+            foreach (Renderer r in culled.Keys) if (r != null) casters.Add(r);
+            next = 0;
+        }
+
+        public static void Tick(Camera cam)
+        {
+            if (scans.RemoveAll(t => t <= Time.unscaledTime) > 0) Scan();
+            if (casters.Count == 0) return;
+            Vector3 cp = cam.transform.position;
+            float small = ShadowCfg.SmallSize.Value, smallDist = ShadowCfg.SmallDist.Value, midDist = ShadowCfg.MediumDist.Value;
+            int n = Mathf.Min(Mathf.Max(1, ShadowCfg.CastersPerFrame.Value), casters.Count);
+            for (int i = 0; i < n; i++, next++)
+            {
+                Renderer r = casters[next % casters.Count];
+                if (r == null) continue;
+                Bounds b = r.bounds;
+                float limit = b.size.magnitude < small ? smallDist : midDist;
+                bool far = (b.center - cp).magnitude > limit;
+                if (far && !culled.ContainsKey(r)) { culled[r] = r.shadowCastingMode; r.shadowCastingMode = ShadowCastingMode.Off; }
+                else if (!far && culled.TryGetValue(r, out ShadowCastingMode m)) { r.shadowCastingMode = m; culled.Remove(r); }
+            }
+            next %= casters.Count;
+        }
+
+        public static void RestoreAll()
+        {
+            foreach (KeyValuePair<Renderer, ShadowCastingMode> c in culled) if (c.Key != null) c.Key.shadowCastingMode = c.Value;
+            culled.Clear();
+        }
+    }
 }

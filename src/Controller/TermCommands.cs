@@ -15,6 +15,7 @@ using static RENLELIO.Gift.Moons;
 namespace RENLELIO.Controller
 {
     // 타자기 명령 별칭·행성 번호
+    [Absorbed]
     [HarmonyPatch(typeof(Terminal), "ParsePlayerSentence")]
     [HarmonyPriority(Priority.First + 10)]
     static class TermCommands

@@ -15,6 +15,7 @@ using RENLELIO.Gift;
 namespace RENLELIO.Controller
 {
     // 터미널 노드 텍스트를 우리 페이지로 바꿔 보여 준다.
+    [Absorbed]
     [HarmonyPatch(typeof(Terminal), "TextPostProcess")]
     [HarmonyPriority(Priority.Last)]
     static class TermRender
@@ -94,6 +95,7 @@ namespace RENLELIO.Controller
 
     // 노드를 연 직후(LoadNewNode)에 우리 페이지를 보여 주고, 잠시 동안 Update 에서 유지한다.
     // 홀드 타임아웃 후엔 일반 경로에 맡긴다.
+    [Absorbed]
     [HarmonyPatch(typeof(Terminal), "LoadNewNode")]
     [HarmonyPriority(Priority.Last)]
     [HarmonyAfter("imabatby.lethallevelloader")] // LLL 최종 displayText 가 우리 페이지를 덮지 않도록
@@ -137,6 +139,7 @@ namespace RENLELIO.Controller
     }
 
     // 홀드 유지: 다른 패치가 덮어쓰면 다시 되돌린다
+    [Absorbed]
     [HarmonyPatch(typeof(Terminal), "Update")]
     static class TermRenderHold
     {
