@@ -112,7 +112,7 @@ namespace RENLELIO.Controller
         /// Use(null) answers for the module as a whole, and Use(sub) also requires that sub-block
         /// to be on.
         /// </summary>
-        public static bool Use(string sub)
+        public static bool Use(string sub = null)
         {
             // Ctl.Use decides this once during patching. If the first call comes after patching,
             // it returns false and the whole module stays off.

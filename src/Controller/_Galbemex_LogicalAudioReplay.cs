@@ -116,6 +116,16 @@ namespace RENLELIO.Controller {
                 AccessTools.Method(typeof(EsfFlashClick), nameof(Click)),
                 keepFirst: true);
         }
+
+        /// <summary>
+        /// Stands in for PlayOneShot: the click plays and also goes out through walkie-talkies, as
+        /// other item sounds do.
+        /// </summary>
+        public static void Click(AudioSource s, AudioClip c) {
+            if (s == null || c == null) return;
+            s.PlayOneShot(c);
+            WalkieTalkie.TransmitOneShotAudio(s, c, 1f);
+        }
     }
 
     /// <summary>

@@ -74,7 +74,7 @@ namespace RENLELIO.Gift
                 if (!Plugin.IsHost)
                 {
                     Card card = Plugin.ById(id);
-                    if (card != null) Plugin.ApplyCard(card);
+                    if (card != null) Plugin.ApplyCard(card, false);
                     if (close) Vote.Close();
                 }
             });
@@ -214,7 +214,7 @@ namespace RENLELIO.Gift
                 w.WriteValueSafe(close);
             });
 
-        public static void SendCfg(ulong? to)
+        public static void SendCfg(ulong? to = null)
             => Send(MCfg, to, w =>
             {
                 w.WriteValueSafe(Plugin.VanillaMonsters);
@@ -239,7 +239,7 @@ namespace RENLELIO.Gift
                 w.WriteValueSafe(body);
             });
 
-        public static void SendState(ulong? to)
+        public static void SendState(ulong? to = null)
         {
             if (NM == null || !NM.IsServer) return;
             Send(MState, to, w =>

@@ -63,7 +63,7 @@ public static class Shop
             int v = it.creditsWorth;
             // Rarity bands by credit price are below 30, 30–79, 80–199, 200–399, and 400 or more.
             // For example, a 60-credit item falls in the second band, 희귀.
-            var rarity = v < 30 ? Rarity.일반 : v < 80 ? Rarity.희귀 : v < 200 ? Rarity.고급 : v < 400 ? Rarity.유니크 : Rarity.신화;
+            var rarity = v < 30 ? Rarity.일반 : v < 80 ? Rarity.희귀 : v < 200 ? Rarity.고급 : v < 400 ? Rarity.서사 : Rarity.전설;
             // Pro-flashlight is pinned to 고급 whatever its price.
             if (it.itemName == "Pro-flashlight") rarity = Rarity.고급;
             // GiveItems holds the plain English item name, which Give later matches against
@@ -84,7 +84,7 @@ public static class Shop
             foreach (var v in term.buyableVehicles.Where(v => v != null && v.creditsWorth > 0 && !string.IsNullOrEmpty(v.vehicleDisplayName)))
             {
                 int cr = v.creditsWorth;
-                var rarity = cr < 30 ? Rarity.일반 : cr < 80 ? Rarity.희귀 : cr < 200 ? Rarity.고급 : cr < 400 ? Rarity.유니크 : Rarity.신화;
+                var rarity = cr < 30 ? Rarity.일반 : cr < 80 ? Rarity.희귀 : cr < 200 ? Rarity.고급 : cr < 400 ? Rarity.서사 : Rarity.전설;
                 Plugin.All.Add(new Card
                 {
                     Id = "v_" + v.vehicleDisplayName, Category = "차량", Rarity = rarity,
@@ -103,9 +103,9 @@ public static class Shop
         foreach (var u in unlocks.Where(u => IsUpgrade(u)))
         {
             // The price falls back to 300 when no terminal node carries a positive cost, which
-            // puts the card in the 유니크 band (200–399).
+            // puts the card in the 서사 band (200–399).
             int p0 = PriceOf(unlocks.IndexOf(u), 300);
-            var rarity = p0 < 200 ? Rarity.고급 : p0 < 400 ? Rarity.유니크 : Rarity.신화;
+            var rarity = p0 < 200 ? Rarity.고급 : p0 < 400 ? Rarity.서사 : Rarity.전설;
             Plugin.All.Add(new Card
             {
                 Id = "u_" + u.unlockableName, Category = "함선 업그레이드", Rarity = rarity,
