@@ -368,4 +368,30 @@ namespace RENLELIO.Controller
 			if (TimeOfDay.Instance != null && BF.F("MoldLuck")) TimeOfDay.Instance.luckValue = __state;
 		}
 	}
+
+	/// <summary>
+	/// Sits on the gib ragdoll prefab, so each spawned copy runs Start: the gibbed player is the
+	/// dead player nearest the pieces, kept in BF.GibbedPlayer, and with PlayermodelPatches on every
+	/// piece takes that player's suit.
+	/// </summary>
+	internal sealed class BFGibs : MonoBehaviour
+	{
+		private void Start()
+		{
+			try
+			{
+				var players = StartOfRound.Instance?.allPlayerScripts;
+				if (players == null) return;
+				BF.GibbedPlayer = players.Where(p => p != null && p.isPlayerDead)
+					.OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).FirstOrDefault();
+				var suits = StartOfRound.Instance.unlockablesList?.unlockables;
+				var who = BF.GibbedPlayer;
+				if (who == null || suits == null || !BF.F("PlayermodelPatches") || who.currentSuitID < 0 || who.currentSuitID >= suits.Count) return;
+				var suit = suits[who.currentSuitID]?.suitMaterial;
+				if (suit == null) return;
+				foreach (var r in GetComponentsInChildren<Renderer>()) r.sharedMaterial = suit;
+			}
+			catch (Exception e) { BF.Warn("gibs", e); }
+		}
+	}
 }

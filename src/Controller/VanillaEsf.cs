@@ -279,10 +279,11 @@ namespace RENLELIO.Controller
         /// accepts its position. The receiver and arguments stay on the stack, so `with` must be
         /// static and take the receiver first, as NoOneShot(AudioSource, AudioClip) does for
         /// PlayOneShot(AudioClip). With pushThis, ldarg.0 goes directly before the call, after the
-        /// arguments, so `this` becomes the last parameter, as in OneShotIfAlive(s, c, e).
+        /// arguments, so `this` becomes the last parameter, as in OneShotIfAlive(s, c, e). With
+        /// keepFirst, the first matching call stays as it is and counts as a hit.
         /// </summary>
         public static List<CodeInstruction> Swap(IEnumerable<CodeInstruction> src, string tag,
-            MethodInfo call, Func<List<CodeInstruction>, int, bool> match, MethodInfo with, bool pushThis = false)
+            MethodInfo call, Func<List<CodeInstruction>, int, bool> match, MethodInfo with, bool pushThis = false, bool keepFirst = false)
         {
             var list = new List<CodeInstruction>(src);
             int hits = 0;
@@ -291,6 +292,7 @@ namespace RENLELIO.Controller
                 var ins = list[i];
                 if (ins.opcode != OpCodes.Call && ins.opcode != OpCodes.Callvirt) continue;
                 if (!(ins.operand is MethodInfo mi) || mi != call || !match(list, i)) continue;
+                if (keepFirst && hits == 0) { hits++; continue; }
                 ins.opcode = OpCodes.Call;
                 ins.operand = with;
                 if (pushThis)
