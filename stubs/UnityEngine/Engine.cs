@@ -194,7 +194,12 @@ namespace UnityEngine
         public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
         public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Live<GameObject>().Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
-        public static GameObject CreatePrimitive(PrimitiveType type) => new GameObject(type.ToString());
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var g = new GameObject(type.ToString(), typeof(MeshFilter), typeof(MeshRenderer));
+            g.AddComponent(type == PrimitiveType.Sphere ? typeof(SphereCollider) : type == PrimitiveType.Capsule ? typeof(CapsuleCollider) : typeof(BoxCollider));
+            return g;
+        }
     }
 
     public class Component : Object
@@ -510,20 +515,23 @@ namespace UnityEngine
             if (obj is GameObject g)
             {
                 foreach (var ch in g.transform.children.ToList()) Destroy(ch.gameObject);
-                foreach (var c in g.components.ToList()) Destroy(c);
+                foreach (var c in g.components.ToList()) DestroyComponent(c);
                 g.transform.parentT?.children.Remove(g.transform);
                 g.destroyed = true; live.Remove(g);
                 return;
             }
-            if (obj is Component comp)
-            {
-                if (awake.Contains(comp) && comp.gameObject.activeInHierarchy && (!(comp is Behaviour b) || b.enabled)) Call(comp, "OnDisable", null);
-                if (awake.Contains(comp)) Call(comp, "OnDestroy", null);
-                comp.gameObject.components.Remove(comp);
-                awake.Remove(comp); started.Remove(comp);
-                foreach (var r in routines.Where(r => r.owner == comp)) r.done = true;
-            }
+            if (obj is Component comp) { DestroyComponent(comp); return; }
             obj.destroyed = true; live.Remove(obj);
+        }
+        static void DestroyComponent(Component comp)
+        {
+            if (comp.destroyed) return;
+            if (awake.Contains(comp) && comp.gameObject.activeInHierarchy && (!(comp is Behaviour b) || b.enabled)) Call(comp, "OnDisable", null);
+            if (awake.Contains(comp)) Call(comp, "OnDestroy", null);
+            comp.gameObject.components.Remove(comp);
+            awake.Remove(comp); started.Remove(comp);
+            foreach (var r in routines.Where(r => r.owner == comp)) r.done = true;
+            comp.destroyed = true; live.Remove(comp);
         }
 
         internal static void Later(float at, Action act) => timers.Add((at, act));
