@@ -25,3 +25,9 @@ namespace DunGen.Graph
     public class GraphNode { public List<TileSet> TileSets = new List<TileSet>(); }
     public class GraphLine { public List<DungeonArchetype> DungeonArchetypes = new List<DungeonArchetype>(); }
 }
+
+// src/ only opens this namespace; one type keeps it in existence.
+namespace DunGen.Adapters
+{
+    public abstract class BaseAdapter : MonoBehaviour { }
+}

@@ -112,6 +112,7 @@ public enum SettingsOptionType { GameResolutionDropdown, Keybind }
 public enum ScreenShakeType { Big, Small, Long, VeryStrong }
 public class Terminal : NetworkBehaviour
 {
+    void InitializeItemSalesPercentages() { }
     public TerminalNodesList terminalNodes;
     public TerminalNode currentNode;
     public TMP_InputField screenText;

@@ -59,6 +59,7 @@ namespace GameNetcodeStuff
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true) { }
         public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true) { }
         public void CancelSpecialTriggerAnimations() { }
+        public void DropAllHeldItems() { }
         public void DropAllHeldItemsAndSyncNonexact() { }
         public void SetSpectatedPlayerEffects(bool allPlayersDead = false) { }
     }

@@ -59,6 +59,7 @@ namespace UnityEngine
         static GUISkin skinObj;
         public static Color color { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get => skinObj ??= new GUISkin(); set => skinObj = value; }
 
         [System.Runtime.CompilerServices.ModuleInitializer]
@@ -69,7 +70,7 @@ namespace UnityEngine
             inFrame = true;
             Drawn = new List<(Rect rect, string text, string kind)>();
             offsets.Clear();
-            color = Color.white; enabled = true;
+            color = Color.white; enabled = true; matrix = Matrix4x4.identity;
             Event.current = new Event();
         }
         internal static void EndFrame()

@@ -54,6 +54,7 @@ namespace UnityEngine.UI
     public class Selectable : MonoBehaviour
     {
         public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
+        public void Select() { }
     }
     public class Button : Selectable { }
     public class Image : MonoBehaviour { }
