@@ -45,8 +45,14 @@ namespace RENLELIO.Tests
             w.Manager = w.Add<RoundManager>();
             w.Hud = w.Add<HUDManager>();
             w.Terminal = w.Add<Terminal>();
-            w.Round = w.Add<StartOfRound>();
+            // The round's scene data is in place before its Awake, as the engine loads it.
+            var round = new GameObject("StartOfRound");
+            w.made.Add(round);
+            round.SetActive(false);
+            w.Round = round.AddComponent<StartOfRound>();
             w.Round.allPlayerScripts = all;
+            w.Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+            round.SetActive(true);
             Engine.Step();
             return w;
         }

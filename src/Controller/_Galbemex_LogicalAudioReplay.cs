@@ -4,7 +4,7 @@
  * postfixes set the used flag that this prefix reads. Further patches clear the ladder warning
  * flag and reroute the flashlight click call. EsfWalkieChatter is a separate component: it polls
  * five times a second and loops the not-held talking clip on its own child source while another
- * player transmits.
+ * player transmits; EsfWalkieChatterHook adds it to each walkie-talkie as the item starts.
  */
 using System;
 using System.Collections.Generic;
@@ -125,6 +125,21 @@ namespace RENLELIO.Controller {
             if (s == null || c == null) return;
             s.PlayOneShot(c);
             WalkieTalkie.TransmitOneShotAudio(s, c, 1f);
+        }
+    }
+
+    // Gives each walkie-talkie its chatter component when the item starts.
+    [Absorbed]
+    [HarmonyPatch(typeof(GrabbableObject), nameof(GrabbableObject.Start))]
+    internal static class EsfWalkieChatterHook {
+        private static bool Prepare() {
+            return Esf.Use();
+        }
+
+        private static void Postfix(GrabbableObject __instance) {
+            if (__instance is WalkieTalkie && __instance.GetComponent<EsfWalkieChatter>() == null) {
+                __instance.gameObject.AddComponent<EsfWalkieChatter>();
+            }
         }
     }
 

@@ -49,7 +49,8 @@ public static class TimeStop
     public static void HostFreeze(float sec, bool snap)
     {
         Net.Send(MGo, default(ulong?), w => { w.WriteValueSafe(sec); w.WriteValueSafe(snap); });
-        if (!NetworkManager.Singleton.IsClient)
+        // The server gets no copy of its own broadcast, so it begins the freeze itself.
+        if (NetworkManager.Singleton.IsServer)
             Begin(sec, snap);
     }
     static void Begin(float sec, bool snap)

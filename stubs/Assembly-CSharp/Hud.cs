@@ -23,6 +23,7 @@ public class HUDManager : NetworkBehaviour
     public Image[] itemSlotIcons = new Image[4];
     public AudioSource UIAudio;
     public AudioClip radiationWarningAudio;
+    public AudioClip globalNotificationSFX, displayCollectedScrapSFX, displayCollectedScrapSFXSmall, scanSFX, levelIncreaseSFX, reachedQuotaSFX;
     public Volume insanityScreenFilter;
     public float cadaverFilter;
     public bool increaseHelmetCondensation;
@@ -124,6 +125,8 @@ public class Terminal : NetworkBehaviour
     public List<int> orderedItemsFromTerminal = new List<int>(), scannedEnemyIDs = new List<int>();
     public List<TerminalNode> ShipDecorSelection = new List<TerminalNode>(), enemyFiles = new List<TerminalNode>();
     public RenderTexture playerScreenTex, playerScreenTexHighRes;
+    public AudioClip enterTerminalSFX, leaveTerminalSFX;
+    public AudioClip[] keyboardClips = new AudioClip[0];
     void Awake() { }
     void Start() { }
     void Update() { }

@@ -82,6 +82,7 @@ public class RoundManager : NetworkBehaviour
     public List<Animator> allPoweredLightsAnimators = new List<Animator>();
     public System.Random EnemySpawnRandom, IndoorEnemySpawnPlacementRandom;
     private int currentHour;
+    private bool powerOffPermanently;
     public int currentDungeonType, minEnemiesToSpawn, valueOfFoundScrapItems, currentEnemySpawnIndex;
     public float currentEnemyPower, currentEnemyPowerNoDeaths, currentMaxInsidePower, currentOutsideEnemyPower, currentOutsideEnemyPowerNoDeaths, currentMaxOutsidePower, totalScrapValueInLevel, scrapCollectedInLevel;
     public MineshaftElevatorController currentMineshaftElevator;
@@ -224,7 +225,7 @@ public class DoorLock : NetworkBehaviour
     private void OnTriggerStay(Collider other) { }
 }
 public class EnemyVent : NetworkBehaviour { private bool isPlayingAudio; public bool occupied, ventIsOpen, caveVent; public EnemyType enemyType; public int enemyTypeIndex; public float spawnTime; public AudioSource ventAudio; public void OpenVentClientRpc() { } public void SyncVentSpawnTimeClientRpc(int time, int enemyIndex) { } }
-public class BreakerBox : NetworkBehaviour { public AudioSource breakerBoxHum; }
+public class BreakerBox : NetworkBehaviour { public AudioSource breakerBoxHum; public bool isPowerOn; }
 public class HangarShipDoor : NetworkBehaviour { public bool buttonsEnabled; public float doorPowerDuration; }
 public class StartMatchLever : NetworkBehaviour { private bool clientSentRPC; public InteractTrigger triggerScript; public StartOfRound playersManager; private void Start() { } public void BeginHoldingInteractOnLever() { } public void PullLever() { } }
 public class ItemDropship : NetworkBehaviour { public bool deliveringOrder, shipLanded; public float shipTimer; public Transform[] itemSpawnPositions = new Transform[0]; private void Start() { } private void Update() { } private void OpenShipDoorsOnServer() { } private void LandShipOnServer() { } }
@@ -272,8 +273,8 @@ public class VehicleController : NetworkBehaviour
     private void AddTurboBoostOnLocalClient() { }
     public void UseTurboBoostLocalClient(Vector2 dir) { }
     private void CollectItemsInTruck() { }
-    private void jerkCarUpward() { }
-    private void DoTurboBoost() { }
+    private IEnumerator jerkCarUpward(Vector3 dir) { yield break; }
+    private void DoTurboBoost(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
 }
 public enum CarGearShift { Park = 1, Reverse = 2, Drive = 3 }
 public class CozyLights : NetworkBehaviour { private bool cozyLightsOn; public Animator cozyLightsAnimator; public AudioSource turnOnAudio; private void Update() { } public void SetAudio() { } }
