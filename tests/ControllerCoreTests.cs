@@ -184,6 +184,19 @@ public partial class ControllerCoreTests
         Assert.Equal(1, w.Round.livingPlayers);
     }
 
+    [Fact]
+    public void K2_LeavingPlayerSlotIsCleanedButControlledSlotsKeepTheirState()
+    {
+        using var w = World.Start();
+        var all = w.Round.allPlayerScripts;
+        all[0].isPlayerControlled = true;
+        all[0].isCrouching = all[1].isCrouching = true;
+        all[1].bleedingHeavily = all[1].criticallyInjured = all[1].isClimbingLadder = true;
+        AccessTools.Method(typeof(StartOfRound), "OnPlayerDC").Invoke(w.Round, null);
+        Assert.Equal((false, false, false, false), (all[1].isCrouching, all[1].bleedingHeavily, all[1].criticallyInjured, all[1].isClimbingLadder));
+        Assert.True(all[0].isCrouching);
+    }
+
     // K3 loading info
 
     const string MStatus = "RENLELIO_CtlLoadInfo", MRevived = "RENLELIO_CtlRevived";

@@ -193,6 +193,41 @@ namespace RENLELIO.Controller
         }
     }
 
+    /// <summary>
+    /// After a player leaves, every slot nobody controls drops what its last owner left behind
+    /// (crouching, bleeding, the ladder), so the next joiner starts clean.
+    /// </summary>
+    [Absorbed]
+    [HarmonyPatch(typeof(StartOfRound), "OnPlayerDC")]
+    internal static class LateJoinCleanSlot
+    {
+        private static bool Prepare()
+        {
+            if (!LateJoinMod.On) return false;
+            LateJoinMod.Init();
+            return LateJoinMod.CleanSlot.Value;
+        }
+
+        private static void Postfix(StartOfRound __instance)
+        {
+            try
+            {
+                foreach (var p in __instance.allPlayerScripts)
+                {
+                    if (p == null || p.isPlayerControlled) continue;
+                    p.isCrouching = false;
+                    p.isClimbingLadder = false;
+                    p.bleedingHeavily = false;
+                    p.criticallyInjured = false;
+                }
+            }
+            catch (Exception e)
+            {
+                Ctl.Warn("LateCompany slot", e);
+            }
+        }
+    }
+
     // ---------------------------------------------------------------- LateCompany 동기화
     //
     // 진행 중인 투표(교환·샵 청구서·정화제물 보상)의 늦은 참가자 전달 + 접속 종료 시
