@@ -1,4 +1,4 @@
-// Jobs K8 (LF bundle) and K9 (Bacon bundle, spectating); K10 (spawn-cycle, vent and spider fixes) is in ControllerBundlesTests2.cs.
+// Jobs K8 (LF bundle) and K9 (Bacon bundle, spectating); K9 with the other mods present is in ControllerBundlesTests3.cs, K10 (spawn-cycle, vent and spider fixes) in ControllerBundlesTests2.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -354,22 +354,29 @@ public partial class ControllerBundlesTests
     }
 
     [Fact]
-    public void K9_OtherModsByGuid_SlotFixPairPatchesAndLayoutMissesAreSkipped()
+    public void K9_OtherModsByGuid_SlotFixPairPatchesAndFailedLoadsAreSkipped()
     {
         var slot = AccessTools.Method(typeof(PlayerControllerB), nameof(PlayerControllerB.DestroyItemInSlot));
         var h = new Harmony("renlelio.controller");
-        var guids = new[] { "com.github.teamxiaolan.dawnlib", "JacobG5.DestroyItemInSlotFix", "MrovLib", "MaxWasUnavailable.LethalModDataLib", "me.loaforc.soundapi" };
-        Assert.Null(Harmony.GetPatchInfo(slot));
+        var fixes = new[] { typeof(BaconStorePrice), typeof(BaconModData), typeof(BaconSoundPackMappings) };
+        var failed = new[] { "com.github.teamxiaolan.dawnlib", "MrovLib", "MaxWasUnavailable.LethalModDataLib", "me.loaforc.soundapi" };
+        bool Patched() => Harmony.GetPatchInfo(slot)?.Owners.Contains("renlelio.controller") ?? false;
+        Assert.False(Patched());
+        h.CreateClassProcessor(typeof(BaconDestroyItemSlot)).Patch();
+        Assert.False(Patched());
         try
         {
-            foreach (var g in guids) Chainloader.PluginInfos[g] = new BepInEx.PluginInfo();
-            foreach (var t in new[] { typeof(BaconDestroyItemSlot), typeof(BaconStorePrice), typeof(BaconModData), typeof(BaconSoundPackMappings) })
-                h.CreateClassProcessor(t).Patch();
+            Load<DestroyItemInSlotFix.Plugin>();
+            foreach (var g in failed) Chainloader.PluginInfos[g] = new BepInEx.PluginInfo();
+            Fresh(fixes);
+            foreach (var t in fixes.Append(typeof(BaconDestroyItemSlot))) h.CreateClassProcessor(t).Patch();
             Assert.Contains(Harmony.GetPatchInfo(slot).Transpilers, p => p.owner == "renlelio.controller");
-            var p0 = new GameObject("p").AddComponent<PlayerControllerB>();
-            slot.Invoke(p0, null);
-            Object.Destroy(p0.gameObject);
-            Assert.Equal(0, Said("restored the vanilla icon lines"));
+            using (var w = World.Start())
+            {
+                var icon = w.Hud.itemSlotIcons[0] = w.Add<UnityEngine.UI.Image>();
+                w.Me.DestroyItemInSlot(0);
+                Assert.True(icon.enabled);
+            }
             Assert.Equal(1, Said("controller/bacon: store price: MrovLib layout changed, skipped"));
             Assert.Equal(1, Said("controller/bacon: mod data: LethalModDataLib layout changed, skipped"));
             Assert.Equal(1, Said("controller/bacon: sound pack mappings: SoundAPI layout changed, skipped"));
@@ -377,7 +384,8 @@ public partial class ControllerBundlesTests
         finally
         {
             h.Unpatch(slot, HarmonyPatchType.Transpiler, "renlelio.controller");
-            foreach (var g in guids) Chainloader.PluginInfos.Remove(g);
+            Unload(failed.Append("JacobG5.DestroyItemInSlotFix").ToArray());
+            Fresh(fixes);
         }
     }
 }

@@ -48,7 +48,7 @@ public partial class GiftEffectsTests
             Plugin.Rerolls = rerolls; Ban.Bonus = bans; Plugin.SecondWindUsed = false;
             TalentShop.Decode(""); TalentShop.IOpened = false; TimeStop.BeaconUsedToday = false;
             Plugin.All.RemoveAll(c => c.Id.StartsWith("i_") || c.Id.StartsWith("v_") || c.Id.StartsWith("u_"));
-            Plugin.Owned.Clear(); Vote.Close();
+            Plugin.Owned.Clear(); Vote.Close(); Vote.ShopPrices.Clear();
         }
     }
 

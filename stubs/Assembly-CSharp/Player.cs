@@ -47,7 +47,7 @@ namespace GameNetcodeStuff
         public void KillPlayerClientRpc() { }
         public void SpawnDeadBody() { }
         public void SendNewPlayerValuesClientRpc() { }
-        public void DestroyItemInSlot() { }
+        public void DestroyItemInSlot(int itemSlot) { }
         public void PlayerLookInput() { }
         public void PlayFootstepSound() { }
         public void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject) { }
