@@ -33,9 +33,4 @@ public static class ES3
     public static void DeleteKey(string key, string filePath) { if (files.TryGetValue(filePath, out var f)) f.Remove(key); }
     public static bool FileExists(string filePath = DefaultFile) => files.ContainsKey(filePath);
     public static void DeleteFile(string filePath = DefaultFile) => files.Remove(filePath);
-    public static string[] GetKeys(string filePath = DefaultFile)
-    {
-        if (!files.TryGetValue(filePath, out var f)) throw new System.IO.FileNotFoundException("File \"" + filePath + "\" could not be found.");
-        return f.Keys.ToArray();
-    }
 }

@@ -40,7 +40,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => Curves[type] = curve;
@@ -95,7 +94,6 @@ namespace UnityEngine
         public float GetFloat(string name) => Get<float>(name);
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetTrigger(string name) => values[name] = true;
-        public void ResetTrigger(string name) => values.Remove(name);
     }
     public class AnimationClip : Object { }
 }

@@ -47,7 +47,6 @@ namespace UnityEngine
             if (t <= 0f) { Engine.Destroy(obj); return; }
             Engine.Later(Time.time + t, () => Engine.Destroy(obj));
         }
-        public static void DestroyImmediate(Object obj) => Engine.Destroy(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -106,7 +105,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public Scene scene => keep ? new Scene("DontDestroyOnLoad") : SceneManager.GetActiveScene();
         public GameObject gameObject => this;
 
@@ -191,7 +189,6 @@ namespace UnityEngine
             }
             return Engine.Live<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
         public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Live<GameObject>().Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -289,13 +286,11 @@ namespace UnityEngine
     {
         public bool isDone => true;
         public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed { add => value(this); remove { } }
     }
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.Start(this, routine);
         public Coroutine StartCoroutine(string methodName)
             => StartCoroutine((IEnumerator)GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null));
@@ -303,8 +298,6 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.routines.Where(c => c.owner == this && c.stack.Contains(routine))) c.done = true; }
         public void StopAllCoroutines() { foreach (var c in Engine.routines.Where(c => c.owner == this)) c.done = true; }
         public void Invoke(string methodName, float time) => Engine.Later(Time.time + time, () => { if (this) Engine.Call(this, methodName, null); });
-        public void CancelInvoke() { }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -321,12 +314,7 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public int GetSiblingIndex() => parentT == null ? 0 : parentT.children.IndexOf(this);
-        public void SetSiblingIndex(int i) { if (parentT == null) return; parentT.children.Remove(this); parentT.children.Insert(Math.Min(i, parentT.children.Count), this); }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
-        public void DetachChildren() { foreach (var c in children.ToList()) c.SetParent(null); }
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -351,7 +339,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
 
         public Vector3 localPosition { get => localPos; set { localPos = value; hasChanged = true; } }
         public Quaternion localRotation { get => localRot; set { localRot = value; hasChanged = true; } }
@@ -380,14 +367,10 @@ namespace UnityEngine
             var v = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public void Rotate(Vector3 euler) => localRotation = localRot * Quaternion.Euler(euler);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Translate(Vector3 d) => position += rotation * d;
         public void LookAt(Vector3 worldPosition) { var d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d); }
         public void LookAt(Transform target) => LookAt(target.position);
     }
@@ -397,9 +380,7 @@ namespace UnityEngine
         public static float time, deltaTime = 1f / 60f, unscaledTime, unscaledDeltaTime = 1f / 60f, timeSinceLevelLoad,
             fixedDeltaTime = 0.02f, fixedTime, smoothDeltaTime = 1f / 60f, timeScale = 1f, maximumDeltaTime = 1f / 3f;
         public static int frameCount;
-        public static double timeAsDouble => time;
         public static float realtimeSinceStartup => unscaledTime;
-        public static double realtimeSinceStartupAsDouble => unscaledTime;
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -413,9 +394,6 @@ namespace UnityEngine
         public static void LogError(object message) => Application.Raise(message?.ToString(), LogType.Error);
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => Application.Raise(e.ToString(), LogType.Exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c, float d = 0f) { }
     }
 
     public enum SystemLanguage { Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese, Finnish, French, German, Greek, Hebrew, Hungarian = 18, Icelandic, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown }
@@ -425,9 +403,6 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static SystemLanguage systemLanguage = SystemLanguage.English;
         public static bool isPlaying = true;
-        public static int targetFrameRate = -1;
-        public static string persistentDataPath = System.IO.Path.GetTempPath();
-        public static string dataPath = System.IO.Directory.GetCurrentDirectory();
         public static event LogCallback logMessageReceived;
         public static event Action quitting;
         internal static void Raise(string msg, LogType type)
@@ -689,10 +664,6 @@ namespace UnityEngine.SceneManagement
         readonly string n;
         internal Scene(string name) { n = name; }
         public string name => n ?? "";
-        public bool isLoaded => n != null;
-        public bool IsValid() => n != null;
-        public int buildIndex => 0;
-        public GameObject[] GetRootGameObjects() { var self = name; return Engine.Roots().Where(g => g.scene.name == self).ToArray(); }
         public static bool operator ==(Scene a, Scene b) => a.n == b.n;
         public static bool operator !=(Scene a, Scene b) => a.n != b.n;
         public override bool Equals(object o) => o is Scene s && s.n == n;
@@ -705,10 +676,7 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
-        public static int sceneCount => 1;
         public static Scene GetActiveScene() => active;
-        public static Scene GetSceneAt(int i) => active;
-        public static Scene GetSceneByName(string name) => active.name == name ? active : default;
         /// <summary>Makes the named scene current and raises the scene events; objects not kept by
         /// DontDestroyOnLoad are destroyed in single mode.</summary>
         public static void LoadScene(string name, LoadSceneMode mode = LoadSceneMode.Single)
@@ -724,6 +692,5 @@ namespace UnityEngine.SceneManagement
             }
             sceneLoaded?.Invoke(new Scene(name), mode);
         }
-        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(name, mode); return new AsyncOperation(); }
     }
 }

@@ -185,15 +185,6 @@ namespace UnityEngine
             if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
             return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
         }
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t); a = a.normalized; b = b.normalized;
-            float d = Dot(a, b);
-            if (d < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
-            if (d > 0.9995f) return Lerp(a, b, t);
-            float th = MathF.Acos(d), s = MathF.Sin(th), wa = MathF.Sin((1f - t) * th) / s, wb = MathF.Sin(t * th) / s;
-            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
@@ -253,8 +244,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin { get => x; set { width += x - value; x = value; } }
-        public float yMin { get => y; set { height += y - value; y = value; } }
         public float xMax { get => x + width; set => width = value - x; }
         public float yMax { get => y + height; set => height = value - y; }
         public Vector2 position { get => new Vector2(x, y); set { x = value.x; y = value.y; } }
@@ -287,8 +276,6 @@ namespace UnityEngine
         }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public bool Intersects(Bounds b) =>
-            min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
         public static bool operator ==(Bounds l, Bounds r) => l.center == r.center && l.extents == r.extents;
         public static bool operator !=(Bounds l, Bounds r) => !(l == r);
         public bool Equals(Bounds o) => center.Equals(o.center) && extents.Equals(o.extents);
@@ -303,7 +290,6 @@ namespace UnityEngine
         public Vector3 origin;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
         public Vector3 direction { get => dir; set => dir = value.normalized; }
-        public Vector3 GetPoint(float distance) => origin + dir * distance;
         public override string ToString() => $"Origin: {origin}, Dir: {dir}";
     }
 
@@ -316,7 +302,6 @@ namespace UnityEngine
         public Vector3 normal { get => n; set => n = value; }
         public float distance { get => d; set => d = value; }
         public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(n, p) + d;
-        public bool GetSide(Vector3 p) => GetDistanceToPoint(p) > 0f;
     }
 
     public static class Random

@@ -65,7 +65,6 @@ namespace Unity.Netcode
             if (spawned != null && spawned.TryGetValue(NetworkObjectId, out var cur) && ReferenceEquals(cur, this)) spawned.Remove(NetworkObjectId);
             if (destroy) Destroy(gameObject);
         }
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
     }
 
     public struct NetworkObjectReference
@@ -100,7 +99,6 @@ namespace Unity.Netcode
     public class NetworkClient
     {
         public ulong ClientId;
-        public NetworkObject PlayerObject;
     }
 
     public class NetworkSpawnManager
@@ -122,9 +120,6 @@ namespace Unity.Netcode
         readonly List<ulong> clientIds = new List<ulong>();
         readonly Dictionary<ulong, NetworkClient> clients = new Dictionary<ulong, NetworkClient>();
         public IReadOnlyList<ulong> ConnectedClientsIds => clientIds.ToList();
-        public IReadOnlyList<NetworkClient> ConnectedClientsList => clientIds.Select(i => clients[i]).ToList();
-        public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => new Dictionary<ulong, NetworkClient>(clients);
-        public NetworkClient LocalClient => clients.TryGetValue(LocalClientId, out var c) ? c : null;
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
         public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -158,13 +153,7 @@ namespace Unity.Netcode
             clientIds.Remove(clientId); clients.Remove(clientId);
             OnClientDisconnectCallback?.Invoke(clientId);
         }
-        public string LastDisconnectReason;
-        public void DisconnectClient(ulong clientId, string reason) { LastDisconnectReason = reason; DisconnectClient(clientId); }
-        public void Shutdown(bool discardMessageQueue = false)
-        {
-            IsServer = IsHost = IsClient = IsListening = IsConnectedClient = false;
-            clientIds.Clear(); clients.Clear(); SpawnManager.SpawnedObjects.Clear();
-        }
+        public void DisconnectClient(ulong clientId, string reason) => DisconnectClient(clientId);
         void AddClient(ulong id) { if (clients.ContainsKey(id)) return; clientIds.Add(id); clients[id] = new NetworkClient { ClientId = id }; }
     }
 
@@ -180,9 +169,7 @@ namespace Unity.Netcode
         readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
         public readonly List<SentMessage> Sent = new List<SentMessage>();
         public CustomMessagingManager(NetworkManager manager) { this.manager = manager; }
-        public IReadOnlyDictionary<string, HandleNamedMessageDelegate> Handlers => handlers;
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => Record(messageName, new[] { clientId }, messageStream, networkDelivery);
         public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
@@ -214,10 +201,8 @@ namespace Unity.Netcode
         public int Position => b.pos;
         public int Length => Math.Max(b.len, b.pos);
         public int Capacity => b.data.Length;
-        public int MaxCapacity => b.max;
         public void Dispose() { }
         public byte[] ToArray() { var r = new byte[Length]; Array.Copy(b.data, r, r.Length); return r; }
-        public bool TryBeginWrite(int bytes) { if (b.pos + bytes > b.max) return false; Grow(b.pos + bytes); return true; }
         void Grow(int need)
         {
             if (need > b.max) throw new OverflowException("Writing past the end of the buffer");
@@ -225,7 +210,6 @@ namespace Unity.Netcode
         }
         Span<byte> Take(int n) { Grow(b.pos + n); var s = new Span<byte>(b.data, b.pos, n); b.pos += n; return s; }
         public void WriteByteSafe(byte value) => Take(1)[0] = value;
-        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0) { int n = size < 0 ? value.Length - offset : size; new ReadOnlySpan<byte>(value, offset, n).CopyTo(Take(n)); }
         public void WriteValueSafe(string s, bool oneByteChars = false)
         {
             s ??= "";
@@ -260,14 +244,12 @@ namespace Unity.Netcode
         public int Length => b.data.Length;
         public void Dispose() { }
         public byte[] ToArray() => (byte[])b.data.Clone();
-        public bool TryBeginRead(int bytes) => b.pos + bytes <= Length;
         ReadOnlySpan<byte> Take(int n)
         {
             if (n < 0 || b.pos + n > Length) throw new OverflowException("Reading past the end of the buffer");
             var s = new ReadOnlySpan<byte>(b.data, b.pos, n); b.pos += n; return s;
         }
         public void ReadByteSafe(out byte value) => value = Take(1)[0];
-        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0) { value ??= new byte[offset + size]; Take(size).CopyTo(new Span<byte>(value, offset, size)); }
         public void ReadValueSafe(out string s, bool oneByteChars = false)
         {
             ReadValueSafe(out uint n);

@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponent<Rigidbody>();
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
     public class BoxCollider : Collider
@@ -26,7 +25,7 @@ namespace UnityEngine
         public bool isGrounded { get; set; } = true;
         public void Move(Vector3 motion) => transform.position += motion;
     }
-    public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
+    public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } }
     public class SphereCollider : Collider { }
     public class CapsuleCollider : Collider { }
     public class Rigidbody : Component { public bool isKinematic { get; set; } }
@@ -37,7 +36,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
     public struct LayerMask
     {
@@ -46,9 +44,7 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames) { int m = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
-        public static void SetLayerName(int layer, string name) => names[layer] = name;
     }
     public static class Physics
     {
@@ -67,7 +63,7 @@ namespace UnityEngine.AI
     public enum NavMeshBuildSourceShape { Mesh, Terrain, Box, Sphere, Capsule, ModifierBox }
     public struct NavMeshHit { public Vector3 position { get; set; } public Vector3 normal { get; set; } public float distance { get; set; } public bool hit { get; set; } }
     public struct NavMeshBuildSource { public NavMeshBuildSourceShape shape { get; set; } public Object sourceObject { get; set; } }
-    public struct OffMeshLinkData { public Vector3 startPos { get; set; } public Vector3 endPos { get; set; } }
+    public struct OffMeshLinkData { public Vector3 endPos { get; set; } }
     public class NavMeshPath
     {
         public Vector3[] corners { get; internal set; } = new Vector3[0];
@@ -91,9 +87,6 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         public float speed { get; set; } = 3.5f;
-        public float acceleration { get; set; } = 8f;
-        public float angularSpeed { get; set; } = 120f;
-        public float stoppingDistance { get; set; }
         public int avoidancePriority { get; set; } = 50;
         public int areaMask { get; set; } = NavMesh.AllAreas;
         public bool isStopped { get; set; }
@@ -105,11 +98,8 @@ namespace UnityEngine.AI
         public Vector3 steeringTarget => path.corners.Length > 1 ? path.corners[1] : destination;
         public NavMeshPath path { get; set; } = new NavMeshPath();
         public bool hasPath => path.corners.Length > 0;
-        public float remainingDistance => Vector3.Distance(transform.position, destination);
         public bool SetDestination(Vector3 target) { destination = target; return path.Straight(transform.position, target); }
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => path.Straight(transform.position, targetPosition);
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition; return true; }
-        public void ResetPath() => path.ClearCorners();
     }
     public class NavMeshObstacle : Behaviour { public bool carving { get; set; } }
 }

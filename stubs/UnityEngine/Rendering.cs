@@ -36,14 +36,12 @@ namespace UnityEngine
         readonly Dictionary<int, float> blend = new Dictionary<int, float>();
         public Mesh sharedMesh { get; set; }
         public void SetBlendShapeWeight(int index, float value) => blend[index] = value;
-        public float GetBlendShapeWeight(int index) => blend.TryGetValue(index, out var v) ? v : 0f;
     }
     public class LineRenderer : Renderer
     {
         Vector3[] pts = new Vector3[0];
         public int positionCount { get => pts.Length; set { var p = pts; Array.Resize(ref p, Math.Max(0, value)); pts = p; } }
         public void SetPosition(int index, Vector3 position) { var p = (Vector3[])pts.Clone(); p[index] = position; pts = p; }
-        public Vector3 GetPosition(int index) => pts[index];
         public void SetPositions(Vector3[] positions) { var p = (Vector3[])pts.Clone(); for (int i = 0; i < Math.Min(p.Length, positions.Length); i++) p[i] = positions[i]; pts = p; }
     }
     public class MeshFilter : Component
@@ -76,7 +74,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => Put(name, value);
         public float GetFloat(string name) => Get(name, 0f);
         public void SetTextureOffset(string name, Vector2 value) => Put(name + "_ST.offset", value);
-        public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
         public void SetTextureScale(string name, Vector2 value) => Put(name + "_ST.scale", value);
         public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", new Vector2(1f, 1f));
     }
@@ -108,7 +105,6 @@ namespace UnityEngine
         public static Texture2D whiteTexture { get { if (!white) { white = new Texture2D(4, 4); white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); } return white; } }
         void Mine() { if (owner != GetInstanceID()) { px = (Color[])px.Clone(); owner = GetInstanceID(); } }
         public void SetPixel(int x, int y, Color color) { if (x < 0 || y < 0 || x >= width || y >= height) return; Mine(); px[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => px[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) { Mine(); Array.Copy(colors, px, Math.Min(colors.Length, px.Length)); }
         public void SetPixels32(Color32[] colors) { Mine(); for (int i = 0; i < Math.Min(colors.Length, px.Length); i++) px[i] = colors[i]; }
         public void Apply() { }
@@ -236,7 +232,6 @@ namespace UnityEngine
             public bool enabled { get => s.subOn; set => s.subOn = value; }
             public int subEmittersCount => s.subs.Length;
             public ParticleSystem GetSubEmitterSystem(int index) => s.subs[index];
-            public void AddSubEmitter(ParticleSystem subEmitter) => s.subs = s.subs.Append(subEmitter).ToArray();
         }
         public struct ShapeModule
         {
@@ -283,8 +278,6 @@ namespace UnityEngine.Rendering
         public static RenderPipeline currentPipeline { get; set; }
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
-        // Stand-in hook: a test or driver "renders" a camera, raising the two events around it.
-        public static void RenderCamera(Camera camera) { beginCameraRendering?.Invoke(default, camera); endCameraRendering?.Invoke(default, camera); }
     }
     public static class GraphicsSettings
     {
