@@ -44,15 +44,6 @@ namespace RENLELIO.Tests
             try { call(); } finally { h.UnpatchAll("t10.spy"); }
         }
 
-        static bool Patched(MethodBase m) => Harmony.GetPatchInfo(m)?.Owners.Contains("renlelio.controller") == true;
-
-        // Runs the controller's Awake again from a clean state, as a new start would.
-        static void Restart()
-        {
-            new Harmony("renlelio.controller").UnpatchAll("renlelio.controller");
-            ((System.Collections.IDictionary)typeof(Ctl).GetField("state", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            new GameObject("restart").AddComponent<ControllerPlugin>();
-        }
 
         [Fact]
         public void K7_RoundReviveClearsBleedingByItsToggle()
@@ -374,17 +365,17 @@ namespace RENLELIO.Tests
         [Fact]
         public void K7_CachedLookups_TranspilerOnlyPatchedSilentlyOnStandIn()
         {
-            Assert.True(Patched(AccessTools.Method(typeof(ShowerTrigger), "AddPlayerToShower")));
-            Assert.True(Patched(AccessTools.Method(typeof(StartOfRound), "ResetMoldStates")));
-            Assert.True(Patched(AccessTools.Method(typeof(StartOfRound), "SyncShipUnlockablesClientRpc")));
+            Assert.True(World.ControllerPatched(AccessTools.Method(typeof(ShowerTrigger), "AddPlayerToShower")));
+            Assert.True(World.ControllerPatched(AccessTools.Method(typeof(StartOfRound), "ResetMoldStates")));
+            Assert.True(World.ControllerPatched(AccessTools.Method(typeof(StartOfRound), "SyncShipUnlockablesClientRpc")));
             Assert.DoesNotContain(started.Log, l => l.Contains("Cache"));
         }
 
         [Fact]
         public void K7_EnemyTranspilers_TranspilerOnlyWarnOnStandIn()
         {
-            Assert.True(Patched(AccessTools.Method(typeof(BaboonBirdAI), "OnCollideWithPlayer")));
-            Assert.True(Patched(AccessTools.Method(typeof(RedLocustBees), "SpawnHiveNearEnemy")));
+            Assert.True(World.ControllerPatched(AccessTools.Method(typeof(BaboonBirdAI), "OnCollideWithPlayer")));
+            Assert.True(World.ControllerPatched(AccessTools.Method(typeof(RedLocustBees), "SpawnHiveNearEnemy")));
             Assert.Contains(started.Log, l => l.Contains("[ButteryFixes] baboon cause:"));
             Assert.Contains(started.Log, l => l.Contains("[ButteryFixes] hive price:"));
         }
@@ -405,20 +396,20 @@ namespace RENLELIO.Tests
             try
             {
                 lookups.Value = false;
-                Restart();
-                Assert.True(Patched(body));
-                Assert.False(Patched(cache));
+                World.RestartController();
+                Assert.True(World.ControllerPatched(body));
+                Assert.False(World.ControllerPatched(cache));
                 master.Value = false;
-                Restart();
-                Assert.False(Patched(body));
-                Assert.True(Patched(AccessTools.Method(typeof(DepositItemsDesk), nameof(DepositItemsDesk.PlaceItemOnCounter))));
+                World.RestartController();
+                Assert.False(World.ControllerPatched(body));
+                Assert.True(World.ControllerPatched(AccessTools.Method(typeof(DepositItemsDesk), nameof(DepositItemsDesk.PlaceItemOnCounter))));
             }
             finally
             {
                 master.Value = true; lookups.Value = true;
-                Restart();
+                World.RestartController();
             }
-            Assert.True(Patched(body) && Patched(cache));
+            Assert.True(World.ControllerPatched(body) && World.ControllerPatched(cache));
         }
     }
 }

@@ -24,7 +24,7 @@ namespace RENLELIO.Tests
         static T F<T>(object o, string name) => Traverse.Create(o).Field(name).GetValue<T>();
         static void Set(object o, string name, object v) => Traverse.Create(o).Field(name).SetValue(v);
         static object Call(object o, string name, params object[] args) => AccessTools.Method(o.GetType(), name).Invoke(o, args);
-        static bool Patched(Type t, string method) => Harmony.GetPatchInfo(AccessTools.Method(t, method))?.Owners.Contains("renlelio.controller") == true;
+        static bool Patched(Type t, string method) => World.ControllerPatched(AccessTools.Method(t, method));
         static void Press(Key k) { Keyboard.current[k].Set(true); Engine.Step(); Keyboard.current[k].Set(false); }
         static AudioSource Src(Component c) => c.gameObject.AddComponent<AudioSource>();
 

@@ -170,7 +170,13 @@ namespace RENLELIO.Tests
                 Engine.Run(5);
                 Assert.All(Enumerable.Range(0, 10).Select(i => ff.transform.GetChild(i).position), p => Assert.InRange(p.x, -1f, 31f));
             }
-            finally { foreach (var f in Object.FindObjectsOfType<Fireflies>()) Object.Destroy(f.gameObject); AccessTools.Field(typeof(Fireflies), "nextUse").SetValue(null, 0f); }
+            finally { ClearFireflies(); }
+        }
+
+        static void ClearFireflies()
+        {
+            foreach (var f in Object.FindObjectsOfType<Fireflies>()) Object.Destroy(f.gameObject);
+            AccessTools.Field(typeof(Fireflies), "nextUse").SetValue(null, 0f);
         }
 
         // ---- G19 minimap ----

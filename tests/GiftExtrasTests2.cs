@@ -281,7 +281,7 @@ namespace RENLELIO.Tests
                 Engine.Run(60 * 19);
                 Assert.Null(Object.FindObjectOfType<Fireflies>());
             }
-            finally { foreach (var f in Object.FindObjectsOfType<Fireflies>()) Object.Destroy(f.gameObject); AccessTools.Field(typeof(Fireflies), "nextUse").SetValue(null, 0f); }
+            finally { ClearFireflies(); }
         }
 
         [Fact]

@@ -51,40 +51,31 @@ namespace RENLELIO.Tests
             Assert.DoesNotContain(offer, c => c.Id == "cf_bat2");
         }
 
-        static bool Patched(MethodBase m) => Harmony.GetPatchInfo(m)?.Owners.Contains("renlelio.controller") == true;
-
-        // Runs the controller's Awake again from a clean state, as a new start would.
-        static void Restart()
-        {
-            new Harmony("renlelio.controller").UnpatchAll("renlelio.controller");
-            ((System.Collections.IDictionary)typeof(Ctl).GetField("state", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            new GameObject("restart").AddComponent<ControllerPlugin>();
-        }
 
         [Fact]
         public void K1_ModuleFollowsItsSwitchAndStepsAsideForItsStandalonePlugin()
         {
             Assert.Contains(started.Lines, l => l.StartsWith("Loaded renlelio.controller"));
             var desk = AccessTools.Method(typeof(DepositItemsDesk), nameof(DepositItemsDesk.PlaceItemOnCounter));
-            Assert.True(Patched(desk));
+            Assert.True(World.ControllerPatched(desk));
             var sw = Plugin.I.Config.Bind(Ctl.Section, "판매대 제한 없음", true, "");
             try
             {
                 sw.Value = false;
-                Restart();
-                Assert.False(Patched(desk));
+                World.RestartController();
+                Assert.False(World.ControllerPatched(desk));
                 sw.Value = true;
                 Chainloader.PluginInfos[Ctl.GuidSellLimit] = new PluginInfo();
-                Restart();
-                Assert.False(Patched(desk));
+                World.RestartController();
+                Assert.False(World.ControllerPatched(desk));
             }
             finally
             {
                 sw.Value = true;
                 Chainloader.PluginInfos.Remove(Ctl.GuidSellLimit);
-                Restart();
+                World.RestartController();
             }
-            Assert.True(Patched(desk));
+            Assert.True(World.ControllerPatched(desk));
         }
     }
 }

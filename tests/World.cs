@@ -3,7 +3,10 @@
 // their Start runs). Dispose removes every object it made and clears the cards the host owns.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using GameNetcodeStuff;
+using HarmonyLib;
+using RENLELIO.Controller;
 using RENLELIO.Gift;
 using Unity.Netcode;
 using UnityEngine;
@@ -55,6 +58,16 @@ namespace RENLELIO.Tests
             round.SetActive(true);
             Engine.Step();
             return w;
+        }
+
+        public static bool ControllerPatched(MethodBase m) => Harmony.GetPatchInfo(m)?.Owners.Contains("renlelio.controller") == true;
+
+        /// <summary>Runs the controller's Awake again from a clean state, as a new start would.</summary>
+        public static void RestartController()
+        {
+            new Harmony("renlelio.controller").UnpatchAll("renlelio.controller");
+            ((System.Collections.IDictionary)typeof(Ctl).GetField("state", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            new GameObject("restart").AddComponent<ControllerPlugin>();
         }
 
         public T Add<T>(string name = null) where T : Component
