@@ -153,6 +153,7 @@ namespace RENLELIO
             ("함선에 {n} 설치","Installs {n} on the ship"), ("구제 승인 — 역병 {n}","Bailout approved — plague {n}"), ("역병: {n}","Plague: {n}"), ("남은 시간 {0}초","{0}s left"),
             ("리롤 제안 ({0})","Propose reroll ({0})"), ("리롤 {0} (호스트)","Reroll {0} (host)"), ("리롤 {0}회 남음","{0} rerolls left"),
             ("호스트가 리롤을 제안했습니다 — 찬성 {0} / 반대 {1} / {2}","Host proposed a reroll — Yes {0} / No {1} / {2}"),
+            ("찬성 {n}","Yes {n}"), ("반대 {n}","No {n}"),
             ("완료 {0} / {1}  ·  동수면 호스트 표로 결정","Locked {0} / {1}  ·  ties: host's vote, else lowest player number"),
             ("들고 있는 물건의 무게 부담 -{0}%","Carried weight burden -{0}%"), ("가격 {0}","Price {0}"), ("재사용 대기 {0}초","Ready in {0}s"),
             ("특가 {0} (정가 {1})","Deal {0} (was {1})"), ("재능 상점 맨 왼쪽 재능 {0}% 할인","Leftmost talent shop item {0}% off"),

@@ -159,6 +159,21 @@ public partial class ControllerBundlesTests
         finally { h.UnpatchAll(h.Id); }
     }
 
+    [Fact]
+    public void K10_VentModuleStepsAsideForVentSpawnFixAndNamesItsGuid()
+    {
+        var assign = AccessTools.Method(typeof(RoundManager), nameof(RoundManager.AssignRandomEnemyToVent));
+        BepInEx.Bootstrap.Chainloader.PluginInfos[Ctl.GuidVentSpawnFix] = new BepInEx.PluginInfo();
+        try
+        {
+            World.RestartController();
+            Assert.False(World.ControllerPatched(assign));
+            Assert.Contains(started.Log, l => l.Contains($"VentSpawnFix ({Ctl.GuidVentSpawnFix}) is installed"));
+        }
+        finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Ctl.GuidVentSpawnFix); World.RestartController(); }
+        Assert.True(World.ControllerPatched(assign));
+    }
+
     static SandSpiderAI Spider(World w)
     {
         var s = w.Add<SandSpiderAI>();

@@ -100,6 +100,7 @@ namespace RENLELIO.Tests
             Assert.Same(run, prefab.engineRun);
             Assert.Same(streamed, a.engineRun2);
             Assert.Contains(started.Log, l => l.Contains("Cruiser_EngineRun2 is Streaming"));
+            Assert.Contains(BepInEx.Bootstrap.Chainloader.PluginInfos["renlelio.controller"].Dependencies, d => d.DependencyGUID == "scandal.v55cruiser");
             Object.Destroy(a.gameObject); Object.Destroy(b.gameObject);
         }
 

@@ -42,9 +42,12 @@ namespace RENLELIO.Tests
         public void G14_LevelReadyAppliesTeleporterAndDoorCards()
         {
             using var w = Scene();
-            foreach (var f in new[] { "baseTele", "baseDoor" }) AccessTools.Field(typeof(NewCards), f).SetValue(null, -1f);
+            void Reset() { Static<System.Collections.IDictionary>(typeof(NewCards), "baseTele").Clear(); AccessTools.Field(typeof(NewCards), "baseDoor").SetValue(null, -1f); }
+            Reset();
             var tele = w.Add<ShipTeleporter>();
             tele.cooldownAmount = 10f;
+            var inverse = w.Add<ShipTeleporter>();
+            inverse.cooldownAmount = 210f;
             var door = w.Add<HangarShipDoor>();
             door.doorPowerDuration = 30f;
             Own("n_tele", "n_door");
@@ -54,8 +57,9 @@ namespace RENLELIO.Tests
             Plugin.Owned.Clear();
             NewCards.ApplyShip();
             Assert.Equal(10f, tele.cooldownAmount);
+            Assert.Equal(210f, inverse.cooldownAmount);
             Assert.Equal(30f, door.doorPowerDuration);
-            foreach (var f in new[] { "baseTele", "baseDoor" }) AccessTools.Field(typeof(NewCards), f).SetValue(null, -1f);
+            Reset();
         }
 
         // ---- G15 monster cards ----

@@ -225,6 +225,8 @@ namespace RENLELIO.Tests
             Click(Loc.T("리롤 제안 (" + Plugin.Rerolls + ")"));
             Assert.True(RerollVote.Open);
             Assert.Equal((1, 0, 2), (RerollVote.Yes, RerollVote.No, RerollVote.Total));
+            bool en = Loc.En; Loc.En = true; Engine.Step(); Loc.En = en;
+            Assert.Contains(GUI.LastFrame, d => d.text == "Yes " + Vote.PlayerName(0));
             RrBallot(1, true);
             Assert.False(RerollVote.Open);
             Assert.Equal(0, Plugin.Rerolls);

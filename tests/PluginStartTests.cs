@@ -43,6 +43,7 @@ namespace RENLELIO.Tests
             int curse = started.Lines.FindIndex(l => l.StartsWith("Loaded renlelio.curse"));
             Assert.True(gift >= 0 && curse > gift);
             Assert.Contains(Plugin.All, c => c.Id == "c_hp" && c.Curse);
+            Assert.Empty(Plugin.All.GroupBy(c => c.Id).Where(g => g.Count() > 1).Select(g => g.Key));
             for (int i = 2; i <= 5; i++)
                 Assert.Equal("cf_bat" + (i - 1), Plugin.ById("cf_bat" + i).Requires);
             var offer = Plugin.MakeCurseOffer();

@@ -49,6 +49,7 @@ namespace RENLELIO.Controller
     [BepInDependency(Ctl.GuidVehicleControls, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(Ctl.GuidEnemySound, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(Ctl.GuidButteryFixes, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("scandal.v55cruiser", BepInDependency.DependencyFlags.SoftDependency)]
     public class ControllerPlugin : BaseUnityPlugin
     {
         void Awake()

@@ -300,7 +300,7 @@ namespace RENLELIO.Controller
                 if (!logged)
                 {
                     logged = true;
-                    Plugin.Log.LogInfo("controller: VentSpawnFix (examplemodder.lethalcompany.ventspawnfix) is installed, built-in vent module skipped");
+                    Plugin.Log.LogInfo($"controller: VentSpawnFix ({Ctl.GuidVentSpawnFix}) is installed, built-in vent module skipped");
                 }
                 return false;
             }

@@ -138,7 +138,7 @@ public class CursePlugin : BaseUnityPlugin
         // Plagues
         Plugin.All.AddRange(new[]
         {
-            new Card { Id = "p_dark", Curse = true, Plague = true, Category = "시야", Name = "불 좀 꺼줄래",
+            new Card { Id = "p_blackout", Curse = true, Plague = true, Category = "시야", Name = "불 좀 꺼줄래",
                 Desc = "시설 전원이 꺼진 채 시작하고 다시 켤 수 없음\n다음 저주 선택 면제", LightsOut = true },
             new Card { Id = "p_nomap", Curse = true, Plague = true, Category = "시야", Name = "지워진 발자취",
                 Desc = "함선 레이더 지도가 꺼져 지나온 길도 보이지 않음\n다음 저주 선택 면제", MapOff = true },

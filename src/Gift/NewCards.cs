@@ -91,19 +91,19 @@ namespace RENLELIO.Gift
 
         /// <summary>
         /// A value of -1 means nothing has been captured yet. The first value seen becomes the
-        /// base, so calling this again recomputes from that base instead of compounding. One
-        /// captured value serves every teleporter found.
+        /// base, so calling this again recomputes from that base instead of compounding. Each
+        /// teleporter keeps its own captured base.
         /// </summary>
-        static float baseTele = -1f;
+        static readonly Dictionary<ShipTeleporter, float> baseTele = new Dictionary<ShipTeleporter, float>();
         static float baseDoor = -1f;
         public static void ApplyShip()
         {
             foreach (var t in UnityEngine.Object.FindObjectsOfType<ShipTeleporter>())
             {
-                if (baseTele < 0) baseTele = t.cooldownAmount;
+                if (!baseTele.TryGetValue(t, out var bt)) baseTele[t] = bt = t.cooldownAmount;
                 // With the card on, the cooldown drops to 3 seconds, or stays at the base if the
                 // base is already shorter. Without the card, the cooldown is set back to the base.
-                t.cooldownAmount = On("tele") ? Mathf.Min(3f, baseTele) : baseTele;
+                t.cooldownAmount = On("tele") ? Mathf.Min(3f, bt) : bt;
             }
             var d = UnityEngine.Object.FindObjectOfType<HangarShipDoor>();
             if (d != null)
