@@ -162,7 +162,11 @@ public partial class GiftEffectsTests
         Assert.Equal("x_sold", TalentShop.Stock()[0].Id);
         TalentShop.Open();
         var second = Vote.Offer[1];
-        Vote.HostReceive(0, 1, true);
+        using (new Probe(M<HUDManager>(nameof(HUDManager.DisplayTip))))
+        {
+            Vote.HostReceive(0, 1, true);
+            Assert.Equal(Loc.T($"크레딧 부족 — {second.Name} ({Vote.ShopPrice(1, second)})"), Probe.Args[1]);
+        }
         Assert.Equal(10, w.Terminal.groupCredits);
         Assert.DoesNotContain(second, Plugin.Owned);
         Assert.True(SentAny(w, "RENLELIO_Tip"));

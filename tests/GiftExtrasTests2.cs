@@ -72,6 +72,21 @@ namespace RENLELIO.Tests
         }
 
         [Fact]
+        public void G14_ClientsOwnPlayerWakesAsCloneInsteadOfDying()
+        {
+            using var c = Scene(host: false);
+            Own("n_clone");
+            c.Round.shipHasLanded = true;
+            c.Round.playerSpawnPositions = new[] { c.Add<AudioSource>("spawn").transform };
+            c.Me.health = 15;
+            c.Me.DamagePlayer(30, causeOfDeath: CauseOfDeath.Gunshots);
+            NewCards3.CloneUsed = false;
+            Assert.Equal(20, c.Me.health);
+            Assert.True(c.Me.isInHangarShipRoom);
+            Assert.Contains(Cm.Sent, m => m.Name == "RENLELIO_Hp" && m.Targets.SequenceEqual(new ulong[] { 0 }));
+        }
+
+        [Fact]
         public void G14_ClientQuantumRequestMovesScrapIntoShipUntilUsesRunOut()
         {
             using var w = Scene();

@@ -161,7 +161,7 @@ namespace RENLELIO.Tests
             var curse = Vote.Offer[ci];
             Ballot(1, ci, true); Pick(ci);
             Assert.Equal(new[] { boon.Id, curse.Id }, Results().Where(r => r != ""));
-            Assert.Contains(curse, Plugin.Owned);
+            Assert.Single(Plugin.Owned, c => c == curse);
             Assert.Null(Vote.Offer);
             Assert.False(Vote.PassThrough);
         }

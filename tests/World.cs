@@ -41,6 +41,8 @@ namespace RENLELIO.Tests
             }
             w.Me = all[host ? 0 : (int)clientId];
             w.Me.isPlayerControlled = true;
+            // The game gives each player's object to its client.
+            if (!host) { var no = w.Me.gameObject.AddComponent<NetworkObject>(); no.Spawn(); no.ChangeOwnership(clientId); }
             w.Game = w.Add<GameNetworkManager>();
             w.Game.localPlayerController = w.Me;
             w.Game.isHostingGame = host;

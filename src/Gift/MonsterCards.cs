@@ -249,8 +249,7 @@ namespace RENLELIO.Gift
                 ApplyQuota(q);
             });
             // On the server, a request from a client (sender other than 0) is rebroadcast through
-            // SendFrenzy and applied there too, since the server gets no copy of its own
-            // broadcast; any other received message is applied.
+            // SendFrenzy instead of applied directly; any other received message is applied.
             cm.RegisterNamedMessageHandler(MFrenzy, (sender, r) =>
             {
                 r.ReadValueSafe(out ulong id);
@@ -258,7 +257,6 @@ namespace RENLELIO.Gift
                 {
                     // 서버가 확정한 것만 브로드캐스트해야 클라끼리 갈라지지 않는다.
                     SendFrenzy(id);
-                    ApplyFrenzy(id);
                 }
                 else ApplyFrenzy(id);
             });

@@ -95,7 +95,7 @@ namespace RENLELIO.Gift
                 r.ReadValueSafe(out int hp);
                 SetHp(idx, hp);
                 // 中继：房主把修改扩散给其他人
-                if (NM.IsServer) Send(MHp, null, w => { w.WriteValueSafe(idx); w.WriteValueSafe(hp); });
+                if (NM.IsServer && s != NM.LocalClientId) Send(MHp, null, w => { w.WriteValueSafe(idx); w.WriteValueSafe(hp); });
             });
             c.RegisterNamedMessageHandler(MRrOpen, (s, r) =>
             {

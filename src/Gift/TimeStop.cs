@@ -49,8 +49,7 @@ public static class TimeStop
     public static void HostFreeze(float sec, bool snap)
     {
         Net.Send(MGo, default(ulong?), w => { w.WriteValueSafe(sec); w.WriteValueSafe(snap); });
-        // The server gets no copy of its own broadcast, so it begins the freeze itself.
-        if (NetworkManager.Singleton.IsServer)
+        if (!NetworkManager.Singleton.IsClient)
             Begin(sec, snap);
     }
     static void Begin(float sec, bool snap)

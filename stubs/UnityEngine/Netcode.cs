@@ -65,6 +65,7 @@ namespace Unity.Netcode
             if (spawned != null && spawned.TryGetValue(NetworkObjectId, out var cur) && ReferenceEquals(cur, this)) spawned.Remove(NetworkObjectId);
             if (destroy) Destroy(gameObject);
         }
+        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
     }
 
     public struct NetworkObjectReference
@@ -171,14 +172,20 @@ namespace Unity.Netcode
         public CustomMessagingManager(NetworkManager manager) { this.manager = manager; }
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-            => Record(messageName, new[] { clientId }, messageStream, networkDelivery);
+            => Send(messageName, new[] { clientId }, messageStream, networkDelivery);
         public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-            => Record(messageName, clientIds.ToArray(), messageStream, networkDelivery);
-        // A server's broadcast goes to every connected client but itself; a client's goes to the server.
+            => Send(messageName, clientIds.ToArray(), messageStream, networkDelivery);
+        // A server's broadcast goes to every connected client, the host's own included; a client's goes to the server.
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-            => Record(messageName, manager != null && manager.IsServer ? manager.ConnectedClientsIds.Where(i => i != manager.LocalClientId).ToArray() : new[] { NetworkManager.ServerClientId }, messageStream, networkDelivery);
-        void Record(string name, ulong[] targets, FastBufferWriter w, NetworkDelivery d)
-            => Sent.Add(new SentMessage { Name = name, Targets = targets, Data = w.ToArray(), Delivery = d, Sender = manager != null ? manager.LocalClientId : 0 });
+            => Send(messageName, manager != null && manager.IsServer ? manager.ConnectedClientsIds.ToArray() : new[] { NetworkManager.ServerClientId }, messageStream, networkDelivery);
+        // On a host, a message to its own id runs its own handler at once, with its id as sender; the other targets are recorded.
+        void Send(string name, ulong[] targets, FastBufferWriter w, NetworkDelivery d)
+        {
+            ulong me = manager != null ? manager.LocalClientId : 0;
+            bool self = manager != null && manager.IsHost && targets.Contains(me);
+            Sent.Add(new SentMessage { Name = name, Targets = self ? targets.Where(i => i != me).ToArray() : targets, Data = w.ToArray(), Delivery = d, Sender = me });
+            if (self) Deliver(name, me, w.ToArray());
+        }
         // Stand-in: delivers a named message from another client id to the handler registered here; false if none.
         public bool Deliver(string name, ulong senderClientId, byte[] data)
         {
