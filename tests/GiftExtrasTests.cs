@@ -139,6 +139,10 @@ namespace RENLELIO.Tests
                 var snap = Static<AudioClip>(typeof(Fx), "snap");
                 Assert.Equal("RENLELIO_Snap", snap.name);
                 Assert.Equal((int)(44100 * 2.2f), snap.samples);
+                var pcm = new float[snap.samples];
+                snap.GetData(pcm, 0);
+                Assert.True(pcm.All(float.IsFinite), "snap samples are NaN");
+                Assert.Contains(pcm, v => v != 0f);
                 Engine.Run(200);
                 Assert.False(TimeStop.Frozen);
                 Assert.True(e.enabled);
