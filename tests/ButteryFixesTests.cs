@@ -112,6 +112,41 @@ namespace RENLELIO.Tests
         }
 
         [Fact]
+        public void K7_PrivateFieldsFound_BodyCollectsByDeathPositionAndRadarSeesCaves()
+        {
+            using var w = World.Start();
+            Assert.NotNull(P.DeathPos);
+            Assert.DoesNotContain(started.Log, l => l.Contains("[ButteryFixes] 필드"));
+            var room = w.Add<BoxCollider>(); room.size = new Vector3(10, 10, 10);
+            w.Round.shipInnerRoomBounds = room;
+            var dead = w.Round.allPlayerScripts[1];
+            void Body(Vector3 at) { P.DeathPos(dead) = at; var b = w.Add<DeadBodyInfo>(); b.playerScript = dead; b.grabBodyObject = w.Add<RagdollGrabbableObject>(); Engine.Run(2); }
+            var collect = AccessTools.Method(typeof(RoundManager), nameof(RoundManager.CollectNewScrapForThisRound));
+            Watch(collect, () => Body(new Vector3(50, 0, 0)));
+            Assert.False(ran);
+            Watch(collect, () => Body(new Vector3(1, 0, 1)));
+            Assert.True(ran);
+
+            var cam = w.Add<ManualCameraRenderer>();
+            cam.LostSignalUI = new GameObject("lost"); cam.LostSignalUI.transform.SetParent(cam.transform);
+            cam.targetedPlayer = w.Me; w.Me.isInsideFactory = true;
+            w.Manager.currentDungeonType = 4; w.Round.inShipPhase = false;
+            P.CamOn(cam) = true;
+            BF.CaveTiles.Add(new Bounds(new Vector3(50, 0, 0), Vector3.one * 4));
+            try
+            {
+                cam.CheckIfPlayerIsInCavesInstantly(w.Me);
+                Engine.Step();
+                Assert.False(cam.LostSignalUI.activeSelf);
+                w.Me.transform.position = new Vector3(50, 0, 0);
+                cam.CheckIfPlayerIsInCavesInstantly(w.Me);
+                Engine.Step();
+                Assert.True(cam.LostSignalUI.activeSelf);
+            }
+            finally { BF.CaveTiles.Clear(); }
+        }
+
+        [Fact]
         public void K7_PlayerDamageTriggerHurtsInsteadOfKilling()
         {
             using var w = World.Start();

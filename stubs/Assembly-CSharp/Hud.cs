@@ -31,7 +31,7 @@ public class HUDManager : NetworkBehaviour
     public PlayerLevel[] playerLevels = new PlayerLevel[0];
     public List<GrabbableObject> itemsToBeDisplayed = new List<GrabbableObject>();
     public EndOfGameStatsUIElements statsUIElements = new EndOfGameStatsUIElements();
-    bool hasLoadedSpectateUI; Dictionary<Animator, PlayerControllerB> spectatingPlayerBoxes = new Dictionary<Animator, PlayerControllerB>();
+    bool hasLoadedSpectateUI; float playerPingingScan; Dictionary<Animator, PlayerControllerB> spectatingPlayerBoxes = new Dictionary<Animator, PlayerControllerB>();
     void Awake() { Instance = this; }
     void Start() { }
     void Update() { }
@@ -161,6 +161,7 @@ public class ManualCameraRenderer : NetworkBehaviour
     public int targetTransformIndex;
     public PlayerControllerB targetedPlayer;
     public List<TransformAndName> radarTargets = new List<TransformAndName>();
+    bool screenEnabledOnLocalClient, playerIsInCaves, checkedForContourMap; float checkCaveInterval, updateLineInterval, setLineIntervalTo, dottedLineOffset; int checkingCaveNode; UnityEngine.AI.NavMeshPath path1;
     void Update() { }
     void LateUpdate() { }
     public void AddTransformAsTargetToRadar() { }

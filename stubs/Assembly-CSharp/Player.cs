@@ -38,7 +38,7 @@ namespace GameNetcodeStuff
         public Light[] allHelmetLights = new Light[0];
         public Transform headCostumeContainer, headCostumeContainerLocal, lowerTorsoCostumeContainer, localVisor, localArmsTransform, playerModelArmsMetarig, localItemHolder, serverItemHolder, jetpackTurnCompass;
         public MeshFilter playerBadgeMesh, playerBetaBadgeMesh;
-        bool throwingObject; float timeSinceSwitchingSlots, timeSinceStartingEmote;
+        bool throwingObject, isWalking; Vector3 positionOfDeath; float timeSinceSwitchingSlots, timeSinceStartingEmote;
         void Start() { }
         void Update() { }
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default) { }
