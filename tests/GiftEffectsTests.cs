@@ -215,6 +215,41 @@ public partial class GiftEffectsTests
         Assert.DoesNotContain(cup, ItemPatches.Thrown);
     }
 
+    [Fact]
+    public void G8_UseKeyThrowsMugOntoTheFloor_LandingHurtsTheEnemyBesideIt()
+    {
+        using var w = World.Start();
+        Own("b_throw");
+        w.Me.quickMenuManager = w.Add<QuickMenuManager>();
+        w.Me.gameplayCamera = w.Add<Camera>("eyes");
+        w.Me.gameplayCamera.transform.position = new Vector3(0, 1.7f, 0);
+        var floor = w.Add<BoxCollider>("floor"); floor.size = new Vector3(40, 1, 40);
+        floor.transform.position = new Vector3(0, -0.5f, 0); floor.gameObject.layer = LayerMask.NameToLayer("Room");
+        w.Round.collidersAndRoomMaskAndDefault = LayerMask.GetMask("Room");
+        var settings = w.Add<IngamePlayerSettings>(); settings.playerInput = w.Add<PlayerInput>();
+        settings.playerInput.actions.AddAction(new InputAction("ActivateItem", binding: "<Mouse>/leftButton")).Enable();
+        var mug = w.Add<PhysicsProp>("mug"); mug.itemProperties = NewItem("mug", scrap: true);
+        w.Me.currentlyHeldObjectServer = mug;
+        var foe = w.Add<EnemyAI>("foe"); foe.transform.position = new Vector3(1, 0, 12);
+        foe.gameObject.AddComponent<BoxCollider>(); foe.gameObject.layer = LayerMask.NameToLayer("Enemies");
+        foe.gameObject.AddComponent<EnemyAICollisionDetect>().mainScript = foe;
+        using (new Probe(M<PlayerControllerB>("DiscardHeldObject")))
+        {
+            Mouse.current.Control("leftButton").Set(true);
+            Engine.Step();
+            Mouse.current.Control("leftButton").Set(false);
+            Assert.Equal(new Vector3(0, 0, 12), (Vector3)Probe.Args[2]);
+        }
+        mug.transform.position = new Vector3(0, 0, 12);   // where the throw lands
+        using (new Probe(M<EnemyAI>("HitEnemyOnLocalClient"), e => e))
+        {
+            mug.OnHitGround();
+            Assert.Equal(1, Probe.Calls);
+            Assert.Same(foe, Probe.Snap);
+            Assert.Equal(1, Probe.Args[0]);
+        }
+    }
+
     // ---------------- G9 round effects ----------------
 
     [Fact]

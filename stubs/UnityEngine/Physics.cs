@@ -1,8 +1,10 @@
-// Stand-in for Unity's physics and navigation: queries answer "no hit".
+// Stand-in for Unity's physics and navigation: Raycast and OverlapSphere test colliders' bounds,
+// the other queries answer "no hit".
 
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace UnityEngine
@@ -39,7 +41,7 @@ namespace UnityEngine
     }
     public struct LayerMask
     {
-        static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null };
+        static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, "Room", null, null, "Colliders", null, null, null, null, null, null, null, "Enemies", null, null, null, null, "DecalStickableSurface", "Terrain", null, null, null, null, null, null };
         public int value { get; set; }
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
@@ -48,11 +50,35 @@ namespace UnityEngine
     }
     public static class Physics
     {
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+        /// <summary>Stand-in: the nearest live collider whose bounds the ray enters within maxDistance (a ray starting inside a box misses it).</summary>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            hitInfo = default; var d = direction.normalized; float best = maxDistance;
+            foreach (var c in Live(layerMask, queryTriggerInteraction))
+            {
+                Bounds b = c.bounds; float near = 0f, far = float.MaxValue; int axis = -1; bool miss = false;
+                for (int i = 0; i < 3 && !miss; i++)
+                {
+                    if (Mathf.Abs(d[i]) < 1e-6f) { miss = origin[i] < b.min[i] || origin[i] > b.max[i]; continue; }
+                    float t1 = (b.min[i] - origin[i]) / d[i], t2 = (b.max[i] - origin[i]) / d[i];
+                    if (t1 > t2) (t1, t2) = (t2, t1);
+                    if (t1 > near) { near = t1; axis = i; }
+                    far = Mathf.Min(far, t2); miss = near > far;
+                }
+                if (miss || axis < 0 || near > best) continue;
+                var n = Vector3.zero; n[axis] = d[axis] > 0f ? -1f : 1f;
+                best = near; hitInfo = new RaycastHit { point = origin + d * near, normal = n, distance = near, collider = c };
+            }
+            return hitInfo.collider != null;
+        }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new Collider[0];
+        /// <summary>Stand-in: the live colliders whose bounds meet the sphere.</summary>
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Live(layerMask, queryTriggerInteraction).Where(c => { var b = c.bounds; return (Vector3.Max(b.min, Vector3.Min(position, b.max)) - position).sqrMagnitude <= radius * radius; }).ToArray();
+        static IEnumerable<Collider> Live(int mask, QueryTriggerInteraction q)
+            => Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
     }
 }
