@@ -60,6 +60,30 @@ namespace RENLELIO.Tests
 
         // ---- G15 monster cards ----
         [Fact]
+        public void G15_SpiderPlagueSpawnsRealSpiders_OursSpawnNoMore_CapSixADay()
+        {
+            using var w = Scene();
+            var prefab = w.Add<SandSpiderAI>("spider prefab");
+            prefab.gameObject.AddComponent<NetworkObject>();
+            Level(w, "Bunker Spider");
+            w.Manager.currentLevel.Enemies[0].enemyType.enemyPrefab = prefab.gameObject;
+            Own("mp_spider");
+            Engine.Run(70);
+            List<SandSpiderAI> Made() => Object.FindObjectsOfType<SandSpiderAI>().Where(s => s.name.EndsWith("(Clone)")).ToList();
+            try
+            {
+                w.Add<SandSpiderAI>("spider0").KillEnemy();
+                Assert.Equal(2, Made().Count);
+                Assert.All(Made(), s => Assert.True(s.IsSpawned && Vector3.Distance(s.transform.position, Vector3.zero) < 2.2f));
+                Made()[0].KillEnemy();
+                Assert.Equal(2, Made().Count);
+                for (int i = 1; i < 4; i++) w.Add<SandSpiderAI>("spider" + i).KillEnemy();
+                Assert.Equal(6, Made().Count);
+            }
+            finally { MonsterCards.NewDay(); foreach (var s in Made()) Object.Destroy(s.gameObject); }
+        }
+
+        [Fact]
         public void G15_ClientFrenzyRequestIsRelayedAndAppliedOnHost()
         {
             using var w = Scene();

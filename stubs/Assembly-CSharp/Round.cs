@@ -100,7 +100,12 @@ public class RoundManager : NetworkBehaviour
     public Vector3 GetNavMeshPosition(Vector3 pos, UnityEngine.AI.NavMeshHit navMeshHit, float sampleRadius, int areaMask) => pos;
     public Vector3 GetRandomNavMeshPositionInBoxPredictable(Vector3 pos, float radius, UnityEngine.AI.NavMeshHit navHit, System.Random randomSeed, int layerMask, float verticalScale) => pos;
     public int GetLayermaskForEnemySizeLimit(EnemyType enemyType, bool outside, int size) => -1;
-    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType) => default;
+    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType)
+    {
+        if (enemyType?.enemyPrefab == null) return default;
+        var no = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f)).GetComponentInChildren<NetworkObject>();
+        no?.Spawn(true); return no;
+    }
     public void Awake() { Instance = this; }
     private void Update() { }
     public bool AssignRandomEnemyToVent(EnemyVent vent) => false;
