@@ -58,6 +58,19 @@ namespace RENLELIO.Tests
             foreach (var f in new[] { "baseTele", "baseDoor" }) AccessTools.Field(typeof(NewCards), f).SetValue(null, -1f);
         }
 
+        [Fact]
+        public void G14_RocketHurriesTheDropshipWhileAnOrderWaits()
+        {
+            using var w = Scene();
+            var ship = w.Add<ItemDropship>("dropship");
+            Own("n_rocket");
+            Engine.Run(10);
+            Assert.Equal(0f, ship.shipTimer);
+            w.Terminal.orderedItemsFromTerminal.Add(0);
+            Engine.Run(10);
+            Assert.Equal(10 / 60f * 2.33f, ship.shipTimer, 4);
+        }
+
         // ---- G15 monster cards ----
         [Fact]
         public void G15_SpiderPlagueSpawnsRealSpiders_OursSpawnNoMore_CapSixADay()

@@ -233,7 +233,7 @@ public class EnemyVent : NetworkBehaviour { private bool isPlayingAudio; public 
 public class BreakerBox : NetworkBehaviour { public AudioSource breakerBoxHum; public bool isPowerOn; }
 public class HangarShipDoor : NetworkBehaviour { public bool buttonsEnabled; public float doorPowerDuration; }
 public class StartMatchLever : NetworkBehaviour { private bool clientSentRPC; public InteractTrigger triggerScript; public StartOfRound playersManager; private void Start() { } public void BeginHoldingInteractOnLever() { } public void PullLever() { } }
-public class ItemDropship : NetworkBehaviour { public bool deliveringOrder, shipLanded; public float shipTimer; public Transform[] itemSpawnPositions = new Transform[0]; private void Start() { } private void Update() { } private void OpenShipDoorsOnServer() { } private void LandShipOnServer() { } }
+public class ItemDropship : NetworkBehaviour { public bool deliveringOrder, shipLanded; public float shipTimer; public Transform[] itemSpawnPositions = new Transform[0]; private Terminal terminalScript; private void Start() { terminalScript = FindObjectOfType<Terminal>(); } private void Update() { } private void OpenShipDoorsOnServer() { } private void LandShipOnServer() { } }
 [System.Serializable] public class UnlockableItem { public string unlockableName = ""; public int unlockableType; public bool alreadyUnlocked, alwaysInStock, hasBeenUnlockedByPlayer; public GameObject prefabObject, headCostumeObject, lowerTorsoCostumeObject; public Material suitMaterial; public TerminalNode shopSelectionNode; public float luckValue; }
 public class UnlockablesList : ScriptableObject { public List<UnlockableItem> unlockables = new List<UnlockableItem>(); }
 public class VehicleController : NetworkBehaviour
