@@ -186,7 +186,7 @@ namespace Unity.Netcode
             Sent.Add(new SentMessage { Name = name, Targets = self ? targets.Where(i => i != me).ToArray() : targets, Data = w.ToArray(), Delivery = d, Sender = me });
             if (self) Deliver(name, me, w.ToArray());
         }
-        // Stand-in: delivers a named message from another client id to the handler registered here; false if none.
+        // Stand-in: delivers a named message from a client id (another client, or the host itself from Send) to the handler registered here; false if none.
         public bool Deliver(string name, ulong senderClientId, byte[] data)
         {
             if (!handlers.TryGetValue(name, out var h)) return false;
