@@ -130,7 +130,7 @@ namespace RENLELIO.Controller
             // unchanged.
             if (!__instance.justDamage || playerWhoTriggered == null || !BF.F("DeathCauses")) return true;
             // Returning false here skips the original, so there is neither a kill nor any damage.
-            if (__instance.disallowKillingInShip && (playerWhoTriggered.isInsideFactory || playerWhoTriggered.isInHangarShipRoom)) return false;
+            if (__instance.disallowKillingInShip && playerWhoTriggered.isInHangarShipRoom) return false;
             playerWhoTriggered.DamagePlayer(25, true, true, __instance.causeOfDeath);
             return false;
         }
