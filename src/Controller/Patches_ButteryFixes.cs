@@ -109,8 +109,12 @@ namespace RENLELIO.Controller {
         /// These bind private instance methods as open delegates whose first argument is the target
         /// instance, so P.GrenadeTip(grenade) calls SetControlTipForGrenade on that grenade.
         /// </summary>
-        public static readonly Action<IngamePlayerSettings, int> SetPixelRes = AccessTools.MethodDelegate<Action<IngamePlayerSettings, int>>(AccessTools.Method(typeof(IngamePlayerSettings), "SetPixelResolution"));
-        public static readonly Action<StunGrenadeItem> GrenadeTip = AccessTools.MethodDelegate<Action<StunGrenadeItem>>(AccessTools.Method(typeof(StunGrenadeItem), "SetControlTipForGrenade"));
+        private static TD M<TD>(Type t, string n) where TD : Delegate {
+            try { return AccessTools.MethodDelegate<TD>(AccessTools.Method(t, n)); }
+            catch (Exception e) { Plugin.Log.LogWarning($"[ButteryFixes] 메서드 {t.Name}.{n} 없음: {e.Message}"); return null; }
+        }
+        public static readonly Action<IngamePlayerSettings, int> SetPixelRes = M<Action<IngamePlayerSettings, int>>(typeof(IngamePlayerSettings), "SetPixelResolution");
+        public static readonly Action<StunGrenadeItem> GrenadeTip = M<Action<StunGrenadeItem>>(typeof(StunGrenadeItem), "SetControlTipForGrenade");
     }
 
     // End-of-round scrap estimate. Values below zero count as zero.
