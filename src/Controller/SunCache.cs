@@ -147,7 +147,12 @@ namespace RENLELIO.Controller
         // 우선순위가 높은 전역 볼륨을 하나 만든다.
         private static void RemoveVolume()
         {
-            if (volumeGo != null) UnityEngine.Object.Destroy(volumeGo);
+            if (volumeGo != null)
+            {
+                var v = volumeGo.GetComponent<Volume>();
+                if (v != null && v.sharedProfile != null) UnityEngine.Object.Destroy(v.sharedProfile);
+                UnityEngine.Object.Destroy(volumeGo);
+            }
             volumeGo = null;
             volumeKey = null;
         }
