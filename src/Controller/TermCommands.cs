@@ -73,9 +73,9 @@ namespace RENLELIO.Controller
                 if (Alias.TryGetValue(words[0], out string aliased)) { words[0] = aliased; changed = true; }
 
                 int num = -1;
-                // With two or more words, a numeric second word becomes the moon's noun word, so
+                // After route or info, a numeric second word becomes the moon's noun word, so
                 // "r 7" ends as "route" followed by that word when one matches.
-                if (words.Count >= 2 && int.TryParse(words[1], out num))
+                if (words.Count >= 2 && (words[0] == "route" || words[0] == "info") && int.TryParse(words[1], out num))
                 {
                     string w = MoonWord(__instance, num);
                     if (w != null) { words[1] = w; changed = true; }
