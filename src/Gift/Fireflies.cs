@@ -161,6 +161,12 @@ public class Fireflies : MonoBehaviour
         return go.transform;
     }
 
+    void OnDestroy()
+    {
+        foreach (var r in GetComponentsInChildren<Renderer>(true))
+            if (r != null && r.sharedMaterial != null) Destroy(r.sharedMaterial);
+    }
+
     Vector3 At(float d)
     {
         // Distance wraps around the total length, so bugs that pass the end restart at the first
