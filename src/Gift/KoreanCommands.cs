@@ -82,7 +82,7 @@ namespace RENLELIO.Gift
                     // If the target is not itself a keyword, another alias that maps to the same
                     // target and is a real keyword is used instead.
                     string hit = null;
-                    if (valid.Contains(target)) hit = target;
+                    if (target.Split(' ').All(s => valid.Contains(s))) hit = target;
                     else foreach (var kv in Map)
                         if (kv.Value == target && valid.Contains(kv.Key)) { hit = kv.Key; break; }
                     // 라우트 선택지의 단어·행성 이름 중 접두 일치하는 것으로 잡아낸다.
