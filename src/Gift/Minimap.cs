@@ -217,7 +217,7 @@ namespace RENLELIO.Gift
             // The mask is 128² in fullscreen and 64² in mini mode. It is recreated only when that
             // size changes.
             int size = full ? 128 : 64;
-            if (mask == null || mask.width != size) { mask = new Texture2D(size, size, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp }; }
+            if (mask == null || mask.width != size) { if (mask != null) Destroy(mask); mask = new Texture2D(size, size, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp }; }
             bool lo = Plugin.Has(c => c.LightsOut);
             var seen = this.seen[inside];
             var px = new Color32[size * size];
