@@ -285,13 +285,13 @@ namespace RENLELIO.Gift
             clutchCd -= dt;
 
             // v18: 불안정한 텔레포터
+            jumpDist = Vector3.Distance(p.transform.position, btLast);
             if (On("badtele") && p.isInHangarShipRoom && !wasInShipBT && jumpDist > 25f)
             {
                 var nodes = RoundManager.Instance.outsideAINodes;
                 if (nodes != null && nodes.Length > 0)
                     p.TeleportPlayer(nodes[UnityEngine.Random.Range(0, nodes.Length)].transform.position, false, 0f, false, true);
             }
-            jumpDist = Vector3.Distance(p.transform.position, btLast);
             btLast = p.transform.position;
             wasInShipBT = p.isInHangarShipRoom;
 
@@ -398,7 +398,7 @@ namespace RENLELIO.Gift
                 if (pl == null || !pl.isPlayerControlled) continue;
                 bool still = pl.isCrouching && (pl.transform.position - (lastP.TryGetValue(pl, out var lp) ? lp : pl.transform.position)).sqrMagnitude < 0.04f;
                 lastP[pl] = pl.transform.position;
-                stillSince[pl] = still ? (stillSince.TryGetValue(pl, out float s) ? s : Time.time) : float.MaxValue;
+                stillSince[pl] = still ? (stillSince.TryGetValue(pl, out float s) && s != float.MaxValue ? s : Time.time) : float.MaxValue;
             }
         }
 
