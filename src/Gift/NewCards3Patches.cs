@@ -152,21 +152,23 @@ namespace RENLELIO.Gift
     [HarmonyPatch(typeof(EntranceTeleport), "TeleportPlayer")]
     internal static class NC3_Entrance
     {
-        static bool Prefix(EntranceTeleport __instance)
+        static bool Prefix(EntranceTeleport __instance, out bool __state)
         {
+            __state = true;
             // Blocks only entering from outside through an entrance whose id is not 0; returning
             // false skips the teleport.
             if (NewCards.On("exitlock") && __instance.entranceId != 0 && __instance.isEntranceToBuilding)
             {
                 HUDManager.Instance?.DisplayTip(Loc.T("비상구 봉쇄"), Loc.T("비상구는 안에서만 열립니다"));
+                __state = false;
                 return false;
             }
             return true;
         }
-        static void Postfix(EntranceTeleport __instance)
+        static void Postfix(EntranceTeleport __instance, bool __state)
         {
             var p = GameNetworkManager.Instance?.localPlayerController;
-            if (p == null) return;
+            if (p == null || !__state) return;
             // Opens a 3-second window, counted from this teleport, through ExitSafeUntil.
             if (NewCards.On("exitsafe")) NewCards3.ExitSafeUntil = Time.time + 3f;
             if (NewCards.On("maze") && UnityEngine.Random.value < 0.30f)
