@@ -146,7 +146,8 @@ namespace RENLELIO.Gift
             for (int i = 0; i < ChoiceCount; i++)
             {
                 var rarity = RollRarity(HighTier ? HighWeight : LowWeight);
-                for (int r = (int)rarity; r >= 0 && picked.Count == i; r--)
+                int n = picked.Count;
+                for (int r = (int)rarity; r >= 0 && picked.Count == n; r--)
                 {
                     var pool = All.Where(c => !c.Curse && (int)c.Rarity == r && Offerable(c)
                             && !picked.Any(p => SameLine(p, c))).ToList();
@@ -320,7 +321,7 @@ namespace RENLELIO.Gift
             // fold legacy 벌집 into the saved-data conversion counter
             ReplaceCurses = ES3.Load("RENLELIO_Gift_ReplaceCurses", File, 0)
                 + Regex.Matches(ids, @"e_(more|nest)_Docile Locust Bees").Count;
-            if (ReplaceCurses > 0) ES3.Save("RENLELIO_Gift_ReplaceCurses", ReplaceCurses, File);
+            if (ReplaceCurses > 0) { ES3.Save("RENLELIO_Gift_ReplaceCurses", ReplaceCurses, File); ES3.Save(SaveKey, Regex.Replace(ids, @"e_(more|nest)_Docile Locust Bees", ""), File); }
             Rerolls = ES3.Load(RerollKey, File, StartRerolls);
             BailoutUsed = ES3.Load(BailKey, File, false);
             Ban.Decode(ES3.Load("RENLELIO_Gift_Bans", File, ""));
