@@ -114,7 +114,7 @@ namespace RENLELIO.Gift
             // one to three times.
             All.Add(new Card { Id = "b_gshovel", Category = "무기 지급", Rarity = Rarity.일반, Stack = true, Consumable = true, Name = "공구함", Desc = "함선에 삽 1~3개 지급", GiveItems = new[] { "Shovel" }});
             All.Add(new Card { Id = "b_gsign", Category = "무기 지급", Rarity = Rarity.일반, Stack = true, Consumable = true, Name = "철거된 표지판", Desc = "함선에 정지 표지판 1~3개 지급", GiveItems = new[] { "Stop sign" }});
-            All.Add(new Card { Id = "b_gknife", Category = "무기 지급", Rarity = Rarity.희귀, Stack = true, Consumable = true, Name = "주방 습격", Desc = "함선에 삽만큼 길게 닿는 특수 식칼 1개 지급", GiveItems = new[] { "Kitchen knife*" }});
+            All.Add(new Card { Id = "b_gknife", Category = "무기 지급", Rarity = Rarity.희귀, Stack = true, Consumable = false, Name = "주방 습격", Desc = "함선에 삽만큼 길게 닿는 특수 식칼 1개 지급", GiveItems = new[] { "Kitchen knife*" }});
             All.Add(new Card { Id = "b_ggun", Category = "무기 지급", Rarity = Rarity.서사, Name = "무기고 열쇠", Desc = "함선에 산탄총 1정과 탄약 2발 지급", GiveItems = new[] { "Shotgun", "Ammo", "Ammo" }});
             // Offered only while b_ggun is in Owned; being consumable, this card leaves Owned
             // right after it is applied.
