@@ -52,9 +52,9 @@ namespace RENLELIO.Gift {
                 SelectableLevel lv = __instance.currentLevel;
                 if (lv == null) return;
                 IntWithRarity[] keep = VanillaInterior.VanillaChoices(__instance, lv);
-                // The array is replaced only when filtering removed entries, judged by length. A
+                // The array is replaced only when the result differs from the current entries. A
                 // null result leaves the level untouched.
-                if (keep != null && (lv.dungeonFlowTypes == null || keep.Length != lv.dungeonFlowTypes.Length))
+                if (keep != null && (lv.dungeonFlowTypes == null || !keep.SequenceEqual(lv.dungeonFlowTypes)))
                     lv.dungeonFlowTypes = keep;
             } catch (System.Exception e) { Plugin.Log.LogWarning("vanilla interior: " + e.Message); }
         }
