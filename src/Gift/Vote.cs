@@ -142,13 +142,15 @@ public static class Vote
 
     public static void HostReroll()
     {
-        // A reroll spends one of Plugin.Rerolls and saves before the new offer is drawn.
+        // A reroll spends one of Plugin.Rerolls and saves once a non-empty new offer is drawn.
         if (Offer == null || Page == Phase.Bailout || Page == Phase.Shop || Plugin.Rerolls <= 0) return;
-        Plugin.Rerolls--; Plugin.Save();
         // Any page other than Boon or Moon draws a fresh curse offer.
-        Open(Page == Phase.Boon ? Plugin.MakeBoonOffer() :
+        var o = Page == Phase.Boon ? Plugin.MakeBoonOffer() :
              Page == Phase.Moon ? MakeMoonOffer() :
-             Plugin.MakeCurseOffer(false), Page);
+             Plugin.MakeCurseOffer(false);
+        if (o.Count == 0) return;
+        Plugin.Rerolls--; Plugin.Save();
+        Open(o, Page);
     }
 
     // ---- 금지 -----------------------------------------------------
@@ -175,6 +177,7 @@ public static class Vote
             Card c = Page == Phase.Boon ? Plugin.MakeBoonOffer().FirstOrDefault() : Plugin.PickCurse(false);
             if (c != null && !next.Any(o => Plugin.SameLine(o, c))) filler = c;
         }
+        if (filler == null && next.Count == 1) { Ban.Banned.Remove(fam); Ban.Used--; return; }
         if (filler != null) next[i] = filler; else next.RemoveAt(i);
         Plugin.Save();
         HUDManager.Instance?.DisplayTip("Roguelike", Loc.T("금지: " + was.Name), false);
@@ -318,6 +321,7 @@ public static class Vote
         if (Page == Phase.Bailout)
         {
             Card plague = BailPlague;
+            Net.SendResult(null, true);
             Close();
             if (wc.Id == "x_bail") // 구제: 역병을 하나 받고 할당량을 0으로
             {
