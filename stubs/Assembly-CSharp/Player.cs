@@ -56,7 +56,7 @@ namespace GameNetcodeStuff
         public void SwitchItemSlotsServerRpc(bool forward) { }
         public void StartPerformingEmoteServerRpc() { }
         public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { }
-        public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true) { }
+        public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true) => transform.position = pos;
         public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true) { }
         public void CancelSpecialTriggerAnimations() { }
         public void DropAllHeldItems() { }
