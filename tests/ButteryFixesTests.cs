@@ -163,6 +163,9 @@ namespace RENLELIO.Tests
             Watch(dmg, () => Watch(kill, () => trigger.KillPlayer(w.Me)), spy: nameof(Dmg));
             Assert.Equal(new[] { 25 }, damage);
             Assert.False(ran);
+            w.Me.isInHangarShipRoom = false; w.Me.isInsideFactory = true;
+            Watch(dmg, () => Watch(kill, () => trigger.KillPlayer(w.Me)), spy: nameof(Dmg));
+            Assert.Equal(new[] { 25, 25 }, damage);
             trigger.justDamage = false;
             Watch(kill, () => trigger.KillPlayer(w.Me));
             Assert.True(ran);

@@ -127,6 +127,7 @@ public partial class ControllerCoreTests
         Assert.Equal("route dine|10", After("r 7"));
         Assert.Equal("route gordion|13", After("71"));
         Assert.Equal("4|1", After("4"));
+        Assert.Equal("shovel 7|8", After("shovel 7"));
         Assert.Equal("view monitor|12", After("V"));
         Assert.Same(Term.HomeNode, Typed(w, "  h ").ParsePlayerSentence());
         Assert.Same(Term.CardsNode, Typed(w, "c").ParsePlayerSentence());

@@ -319,7 +319,7 @@ public partial class GiftEffectsTests
     public void G12_KnownStay_PrefixCompletes_MoonMatches_SwitchOff()
     {
         using var w = Host();
-        var t = Keywords(w, "moons", "help", "weather", "route", "experimentation");
+        var t = Keywords(w, "moons", "help", "weather", "view", "monitor", "route", "experimentation");
         var route = t.terminalNodes.allKeywords.First(k => k.word == "route");
         var go = Node("route"); go.buyRerouteToMoon = 0;
         route.compatibleNouns = new[] { new CompatibleNoun { noun = t.terminalNodes.allKeywords.Last(), result = go } };
@@ -330,6 +330,7 @@ public partial class GiftEffectsTests
         Assert.Equal("weather", Run("weat"));
         Assert.Equal("route experimentation", Run("이동 exp"));
         Assert.Equal(21, t.textAdded);
+        Assert.Equal("view monitor", Run("모니터"));
         Assert.Equal("zz", Run("zz"));
         Plugin.CfgKoreanTerminal = false;
         try { Assert.Equal("행성", Run("행성")); }

@@ -87,6 +87,40 @@ namespace RENLELIO.Tests
         }
 
         [Fact]
+        public void G14_StealthHidesAfterEveryStillSpell_BadTeleporterDropsBeamedPlayerOutside_LockedDoorGivesNoSafeWindow()
+        {
+            using var w = Scene();
+            Own("n_stealth", "c_tele", "c_exit", "n_exit");
+            var node = w.Add<Transform>("node");
+            node.position = new Vector3(100, 0, 100);
+            w.Manager.outsideAINodes = new[] { node.gameObject };
+            var door = w.Add<EntranceTeleport>();
+            door.entranceId = 1; door.isEntranceToBuilding = true;
+            try
+            {
+                // The host looks at who stands still every 5 seconds.
+                w.Round.shipHasLanded = w.Me.isCrouching = true;
+                Engine.Step(5.1f); Engine.Step(5.1f);
+                Assert.True(NewCards3.Hidden(w.Me));
+                w.Me.transform.position += Vector3.forward; Engine.Step(5.1f);
+                Assert.False(NewCards3.Hidden(w.Me));
+                Engine.Step(5.1f); Engine.Step(5.1f);
+                Assert.True(NewCards3.Hidden(w.Me));
+                w.Me.isCrouching = w.Me.isInHangarShipRoom = false;
+                w.Me.transform.position = new Vector3(0, -200, 0); Engine.Step();
+                // The ship teleporter beams the player up: it moves them and marks them in the ship at once.
+                w.Me.TeleportPlayer(new Vector3(0, 0, -10)); w.Me.isInHangarShipRoom = true;
+                Engine.Step();
+                Assert.Equal(node.position, w.Me.transform.position);
+                door.TeleportPlayer();
+                Assert.False(NewCards3.Invulnerable);
+                door.entranceId = 0; door.TeleportPlayer();
+                Assert.True(NewCards3.Invulnerable);
+            }
+            finally { Plugin.Owned.Clear(); NewCards3.ExitSafeUntil = 0f; }
+        }
+
+        [Fact]
         public void G14_ClientQuantumRequestMovesScrapIntoShipUntilUsesRunOut()
         {
             using var w = Scene();
@@ -361,6 +395,8 @@ namespace RENLELIO.Tests
                 Assert.Same(w.Manager.dungeonFlowTypes[w.Manager.currentDungeonType].dungeonFlow, gen.Generator.DungeonFlow);
                 lv.dungeonFlowTypes = new[] { new IntWithRarity(1, 300, null) };
                 Assert.Equal((0, 100), VanillaInterior.VanillaChoices(w.Manager, lv).Select(x => (x.id, x.rarity)).Single());
+                w.Manager.GenerateNewFloor();
+                Assert.Equal(0, lv.dungeonFlowTypes.Single().id);
             }
             finally { Plugin.CfgVanillaInterior.Value = old; }
         }

@@ -79,6 +79,9 @@ namespace RENLELIO.Tests
             return new Undo(() => h.UnpatchAll("t6.probe"));
         }
         sealed class Undo : IDisposable { readonly Action a; public Undo(Action a) { this.a = a; } public void Dispose() => a(); }
+        // Test probe on the rarity roll: hands out the queued tiers first.
+        static readonly Queue<Rarity> rolls = new Queue<Rarity>();
+        static void Roll(ref Rarity __result) { if (rolls.Count > 0) __result = rolls.Dequeue(); }
 
         // ---- G2: catalog and offers ----
         [Fact]
@@ -101,6 +104,7 @@ namespace RENLELIO.Tests
             Plugin.ApplyCard(Plugin.ById("f_spd1"), true);
             for (int k = 0; k < 5; k++) Plugin.ApplyCard(Plugin.ById("b_shopslot"), true);
             Plugin.ApplyCard(Plugin.ById("b_wide"), true);
+            Plugin.ApplyCard(Plugin.ById("b_gknife"), true);
             Ban.Banned.Add("f_stm");
             var seen = new HashSet<string>();
             for (int s = 0; s < 60; s++)
@@ -116,10 +120,13 @@ namespace RENLELIO.Tests
             Assert.DoesNotContain(seen, id => id.StartsWith("f_stm") || id.StartsWith("x_"));
             Assert.Contains("f_spd2", seen);
             w.Time.daysUntilDeadline = 1;
+            seen.Clear();
             for (int s = 0; s < 30; s++)
             {
                 UnityEngine.Random.InitState(s);
-                Assert.All(Plugin.MakeBoonOffer(), c => Assert.True(c.Rarity >= Rarity.희귀, c.Id));
+                var offer = Plugin.MakeBoonOffer();
+                seen.UnionWith(offer.Select(c => c.Id));
+                Assert.All(offer, c => Assert.True(c.Rarity >= Rarity.희귀, c.Id));
                 var curses = Plugin.MakeCurseOffer(true);
                 Assert.Contains(curses.Last().Id, new[] { "c_liquidate", "p_delist" });
                 Assert.All(curses, c => Assert.True(c.Curse, c.Id));
@@ -128,6 +135,16 @@ namespace RENLELIO.Tests
             UnityEngine.Random.InitState(1);
             Assert.DoesNotContain(Plugin.MakeCurseOffer(true), c => c.Id == "c_liquidate" || c.Id == "p_delist");
             Assert.True(Plugin.PickCurse(true).Plague);
+            Assert.Contains("b_knife2", seen);
+            // A slot rolled on a tier with nothing offerable at or below it stays empty; the later slots still draw.
+            var h = new Harmony("t6.roll");
+            h.Patch(AccessTools.Method(typeof(Plugin), "RollRarity"), postfix: new HarmonyMethod(AccessTools.Method(typeof(GiftRunTests), nameof(Roll))));
+            using (new Undo(() => { h.UnpatchAll("t6.roll"); rolls.Clear(); }))
+            {
+                foreach (var c in Plugin.All.Where(c => !c.Curse && c.Rarity == Rarity.일반)) Ban.Banned.Add(Plugin.Fam(c));
+                foreach (var r in new[] { Rarity.일반, Rarity.고급, Rarity.고급, Rarity.고급 }) rolls.Enqueue(r);
+                Assert.Equal(3, Plugin.MakeBoonOffer().Count);
+            }
         }
 
         [Fact]
@@ -264,6 +281,17 @@ namespace RENLELIO.Tests
             Ban.Used = 0;
             Assert.False(Vote.CanBan(Plugin.ById("f_sup1")));
             Assert.False(Vote.CanBan(Plugin.ById("x_bail")));
+            // With nothing left to draw, bans shrink the offer but never empty it, and a reroll keeps the offer and its reroll.
+            Vote.ReceiveOffer("f_spd1;b_lizard;b_calm", Phase.Boon, "");
+            foreach (var c in Plugin.All) if (!Vote.Offer.Any(o => Plugin.Fam(o) == Plugin.Fam(c))) Ban.Banned.Add(Plugin.Fam(c));
+            Ban.Bonus = 5;
+            Vote.HostBan(0); Vote.HostBan(0); Vote.HostBan(0);
+            Assert.Equal((1, 2), (Vote.Offer.Count, Ban.Used));
+            Assert.DoesNotContain(Plugin.Fam(Vote.Offer[0]), Ban.Banned);
+            var last = Ids;
+            Ban.Banned.Add(Plugin.Fam(Vote.Offer[0]));
+            Vote.HostReroll();
+            Assert.Equal((last, 1), (Ids, Plugin.Rerolls));
             Plugin.Rerolls = 0;
             Click(Loc.T("리롤 제안 (" + Plugin.Rerolls + ")"));
             Assert.False(RerollVote.Open);
@@ -286,6 +314,7 @@ namespace RENLELIO.Tests
             Assert.DoesNotContain(GUI.LastFrame, d => d.text.StartsWith(Loc.T("리롤 제안 (1)")) || d.text == Loc.T("금지"));
             Pick(0);
             Assert.Null(Vote.Offer);
+            Assert.Equal(new[] { "" }, Results());
             Assert.True(Plugin.BailoutUsed && Plugin.SkipNextCurse);
             Assert.Contains(plague, Plugin.Owned);
             Assert.True(ES3.Load("RENLELIO_Gift_Bailout", "t6_run", false));
@@ -416,6 +445,7 @@ namespace RENLELIO.Tests
             Msgs.Sent.Clear();
             w.Round.Start();
             Assert.Equal("f_spd1,b_lizard,b_calm", Plugin.IdString);
+            Assert.Equal(1, Plugin.ReplaceCurses);
             Assert.Equal(new[] { "b_lizard", "b_calm" }, Results());
         }
     }
