@@ -111,7 +111,7 @@ namespace RENLELIO.Gift {
                     if (id.Length > 0) bought.Add(id);
         }
         // first-day stock: common supply cards that hand out items
-        static bool FirstDayCard(Card c) => c.Category == "보급" && (int)c.Rarity == 0
+        static bool FirstDayCard(Card c) => c.Category == "보급" && c.Rarity == Rarity.일반
             && ((c.GiveItems != null && c.GiveItems.Length > 0) || c.ShopItems > 0);
         /// <summary>
         /// Does nothing but send a tip when credits are short. Otherwise it lowers the terminal

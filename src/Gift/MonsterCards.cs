@@ -715,7 +715,7 @@ namespace RENLELIO.Gift
                 // deadSeen.Add returns false for deaths already handled.
                 if (p == null || !p.isPlayerDead || !deadSeen.Add((int)p.playerClientId)) continue;
                 // Uses the body's position when there is one, otherwise the player's.
-                var pos = p.deadBody != null ? (Vector3)p.deadBody.transform.position : p.transform.position;
+                var pos = p.deadBody != null ? p.deadBody.transform.position : p.transform.position;
                 // A living masked enemy within 4 units of the death point counts as the killer
                 // here.
                 if (MonsterCards.On("mp_masked") && enemies.OfType<MaskedPlayerEnemy>().Any(m => m != null && !m.isEnemyDead && Vector3.Distance(m.transform.position, pos) < 4f))
