@@ -39,7 +39,7 @@ namespace RENLELIO.Tests
 
         // ---- G14 extra perk and curse cards ----
         [Fact]
-        public void G14_LevelReadyAppliesTeleporterAndDoorCards()
+        public void G14_LevelReadyAppliesTeleporterDoorAndScanCards()
         {
             using var w = Scene();
             void Reset() { Static<System.Collections.IDictionary>(typeof(NewCards), "baseTele").Clear(); AccessTools.Field(typeof(NewCards), "baseDoor").SetValue(null, -1f); }
@@ -50,10 +50,15 @@ namespace RENLELIO.Tests
             inverse.cooldownAmount = 210f;
             var door = w.Add<HangarShipDoor>();
             door.doorPowerDuration = 30f;
-            Own("n_tele", "n_door");
+            var node = w.Add<ScanNodeProperties>();
+            node.maxRange = 20;
+            Own("n_tele", "n_door", "n_scan");
             w.Manager.FinishGeneratingNewLevelClientRpc();
             Assert.Equal(3f, tele.cooldownAmount);
             Assert.Equal(60f, door.doorPowerDuration);
+            // A node that stays for the next level is widened only once.
+            w.Manager.FinishGeneratingNewLevelClientRpc();
+            Assert.Equal(27, node.maxRange);
             Plugin.Owned.Clear();
             NewCards.ApplyShip();
             Assert.Equal(10f, tele.cooldownAmount);

@@ -66,6 +66,8 @@ namespace RENLELIO.Gift
             }
         }
 
+        static readonly HashSet<ScanNodeProperties> widened = new HashSet<ScanNodeProperties>();
+
         /// <summary>
         /// This runs on every client after each level finishes generating. It changes only the
         /// objects that exist at that moment.
@@ -83,8 +85,9 @@ namespace RENLELIO.Gift
             }
             if (On("scan"))
             {
+                // Scrap and ship objects keep their nodes between levels; each node is widened once.
                 foreach (var s in UnityEngine.Object.FindObjectsOfType<ScanNodeProperties>())
-                    s.maxRange = (int)(s.maxRange * 1.35f);
+                    if (widened.Add(s)) s.maxRange = (int)(s.maxRange * 1.35f);
             }
             ApplyShip();
         }
